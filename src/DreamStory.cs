@@ -272,7 +272,7 @@ namespace Zhuangzi
             game.StopNarration();
             // The phase is restored before the switch, because StartSleep, StartWake or EndStory
             // may replace it.
-            game.Phase = InDream ? DreamPhase.Dream : DreamPhase.Exploring;
+            game.Phase = InDream ? DreamPhase.Dream : DreamPhase.Walking;
             switch (id)
             {
                 case "reeds": SetStage(StoryStage.Shore); break;

@@ -204,9 +204,9 @@ namespace Zhuangzi
 
         void Update()
         {
-            // The default GamePhase counts as out of the story, and all story objects are hidden
+            // The default DreamPhase counts as out of the story, and all story objects are hidden
             // then.
-            bool inStory = game.Phase != default(GamePhase);
+            bool inStory = game.Phase != default(DreamPhase);
             root.SetActive(inStory);
             if (!inStory) return;
             var s = game.Story;

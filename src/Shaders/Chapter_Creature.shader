@@ -1,0 +1,50 @@
+Shader "Chapter/Creature"
+{
+    Properties
+    {
+        _Color ("Color", Color) = (1,1,1,1)
+        _MainTex ("Texture", 2D) = "white" {}
+        _Gloss ("Gloss", Range(0,1)) = 0.4
+        _Metallic ("Metallic", Range(0,1)) = 0
+        _Detail ("Detail", Float) = 0
+        _Reveal ("Reveal", Range(0,1)) = 1
+    }
+    SubShader
+    {
+        Tags { "RenderType"="Transparent" "Queue"="Transparent" }
+        Blend SrcAlpha OneMinusSrcAlpha
+        Pass
+        {
+            Tags { "LightMode"="ForwardBase" }
+            CGPROGRAM
+            #pragma vertex vert
+            #pragma fragment frag
+            #include "UnityCG.cginc"
+            #include "UnityLightingCommon.cginc"
+            sampler2D _MainTex; float4 _MainTex_ST; fixed4 _Color; float _Gloss; float _Metallic; float _Detail; float _Reveal;
+            struct v2f { float4 pos : SV_POSITION; float2 uv : TEXCOORD0; float3 normal : TEXCOORD1; float3 world : TEXCOORD2; fixed4 color : COLOR; };
+            v2f vert (appdata_full v)
+            {
+                v2f o;
+                o.pos = UnityObjectToClipPos(v.vertex);
+                o.uv = TRANSFORM_TEX(v.texcoord, _MainTex);
+                o.normal = UnityObjectToWorldNormal(v.normal);
+                o.world = mul(unity_ObjectToWorld, v.vertex).xyz;
+                o.color = v.color;
+                return o;
+            }
+            fixed4 frag (v2f i) : SV_Target
+            {
+                fixed4 c = tex2D(_MainTex, i.uv) * _Color;
+                float light = saturate(dot(normalize(i.normal), _WorldSpaceLightPos0.xyz));
+                float3 h = normalize(_WorldSpaceLightPos0.xyz + normalize(_WorldSpaceCameraPos - i.world));
+                float spec = pow(saturate(dot(normalize(i.normal), h)), 8 + _Gloss * 64) * _Gloss;
+                c.rgb *= (UNITY_LIGHTMODEL_AMBIENT.rgb + _LightColor0.rgb * light) * (1 - _Metallic * .5) * (1 + _Detail * sin(i.uv.x * 400));
+                c.rgb += spec * _LightColor0.rgb;
+                c.a = _Reveal;
+                return c;
+            }
+            ENDCG
+        }
+    }
+}

@@ -1,0 +1,48 @@
+Shader "Chapter/Wayfinder"
+{
+    Properties
+    {
+        _Color ("Color", Color) = (1,1,1,1)
+        _MainTex ("Texture", 2D) = "white" {}
+        _Metallic ("Metallic", Range(0,1)) = 0
+        _LightColor ("Light Color", Color) = (1,1,1,1)
+        _Opacity ("Opacity", Range(0,1)) = 0.8
+        _Focus ("Focus", Float) = 1
+    }
+    SubShader
+    {
+        Tags { "RenderType"="Transparent" "Queue"="Transparent" }
+        Blend SrcAlpha OneMinusSrcAlpha
+        ZWrite Off
+        Pass
+        {
+            Tags { "LightMode"="ForwardBase" }
+            CGPROGRAM
+            #pragma vertex vert
+            #pragma fragment frag
+            #include "UnityCG.cginc"
+            #include "UnityLightingCommon.cginc"
+            sampler2D _MainTex; float4 _MainTex_ST; fixed4 _Color; float _Metallic; fixed4 _LightColor; float _Opacity; float _Focus;
+            struct v2f { float4 pos : SV_POSITION; float2 uv : TEXCOORD0; float3 normal : TEXCOORD1; float3 world : TEXCOORD2; fixed4 color : COLOR; };
+            v2f vert (appdata_full v)
+            {
+                v2f o;
+                o.pos = UnityObjectToClipPos(v.vertex);
+                o.uv = TRANSFORM_TEX(v.texcoord, _MainTex);
+                o.normal = UnityObjectToWorldNormal(v.normal);
+                o.world = mul(unity_ObjectToWorld, v.vertex).xyz;
+                o.color = v.color;
+                return o;
+            }
+            fixed4 frag (v2f i) : SV_Target
+            {
+                fixed4 c = tex2D(_MainTex, i.uv) * _Color;
+                float light = saturate(dot(normalize(i.normal), _WorldSpaceLightPos0.xyz));
+                c.rgb = lerp(c.rgb, _LightColor.rgb, .3 + _Metallic * .2) * (.6 + light * .4) * _Focus;
+                c.a = _Opacity;
+                return c;
+            }
+            ENDCG
+        }
+    }
+}

@@ -1,0 +1,271 @@
+// Stand-in of Unity's object model: Object, GameObject, Component, Transform, Behaviour, MonoBehaviour and the
+// scene. Plain own code: messages are found by reflection, Destroy takes effect at the end of the frame, and
+// assets (prefabs from Resources) never join the scene.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine {
+public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum Space { World, Self }
+public enum HideFlags { None = 0, HideAndDontSave = 61 }
+
+[AttributeUsage (AttributeTargets.Class, AllowMultiple = true)]
+public sealed class RequireComponent : Attribute {
+	public readonly Type m_Type0, m_Type1;
+	public RequireComponent (Type type) { m_Type0 = type; }
+	public RequireComponent (Type type, Type type1) { m_Type0 = type; m_Type1 = type1; }
+}
+[AttributeUsage (AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+[AttributeUsage (AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute (string header) { } }
+[AttributeUsage (AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute (float min, float max) { } }
+[AttributeUsage (AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute (string tooltip) { } }
+
+public class Object {
+	internal bool destroyed;
+	public string name { get; set; } = "";
+	public HideFlags hideFlags { get; set; }
+	public int GetInstanceID () => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode (this);
+	static bool Alive (Object o) => o is object && !o.destroyed;
+	public static implicit operator bool (Object o) => Alive (o);
+	public static bool operator == (Object a, Object b) => Alive (a) || Alive (b) ? ReferenceEquals (a, b) : true;
+	public static bool operator != (Object a, Object b) => !(a == b);
+	public override bool Equals (object o) => o is Object other ? this == other : o == null && !Alive (this);
+	public override int GetHashCode () => GetInstanceID ();
+	public override string ToString () => name + " (" + GetType ().Name + ")";
+
+	public static void Destroy (Object o) { if (o is object && !o.destroyed) Engine.pendingDestroy.Add (o); }
+	public static void Destroy (Object o, float delay) { Destroy (o); }
+	public static void DestroyImmediate (Object o) { Engine.DestroyNow (o); }
+	public static void DontDestroyOnLoad (Object o) { }
+	public static T Instantiate<T> (T original) where T : Object => (T)Instantiate ((Object)original, null);
+	public static T Instantiate<T> (T original, Transform parent) where T : Object => (T)Instantiate ((Object)original, parent);
+	public static T Instantiate<T> (T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate (original, position, rotation, null);
+	public static T Instantiate<T> (T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object {
+		T copy = Instantiate (original, parent);
+		Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
+		if (t) t.SetPositionAndRotation (position, rotation);
+		return copy;
+	}
+	static Object Instantiate (Object original, Transform parent) {
+		if (original is GameObject g) return GameObject.Clone (g, parent);
+		if (original is Component c) { GameObject copy = GameObject.Clone (c.gameObject, parent); return copy.GetComponents<Component> ()[Array.IndexOf (c.gameObject.GetComponents<Component> (), c)]; }
+		Object o = (Object)original.MemberwiseClone (); o.destroyed = false; return o;
+	}
+	public static T FindObjectOfType<T> () where T : Object => FindObjectsOfType<T> ().FirstOrDefault ();
+	public static T[] FindObjectsOfType<T> () where T : Object => Engine.SceneObjects ().SelectMany (g => g.GetComponents<Component> ()).OfType<T> ().Where (c => c is not Component k || k.gameObject.activeInHierarchy).ToArray ();
+	internal virtual void OnDestroyed () { }
+}
+
+public class GameObject : Object {
+	readonly List<Component> components = new List<Component> ();
+	bool active = true;
+	internal bool isAsset;
+	public string tag = "Untagged";
+	public int layer;
+	public GameObject () : this ("New Game Object") { }
+	public GameObject (string name) : this (name, Engine.loadingAsset) { }
+	public GameObject (string name, params Type[] types) : this (name, Engine.loadingAsset) { foreach (Type t in types) AddComponent (t); }
+	GameObject (string name, bool asset) {
+		this.name = name; isAsset = asset;
+		var t = new Transform (); Attach (t);
+		if (!asset) Engine.roots.Add (this);
+	}
+	void Attach (Component c) { c.gameObject = this; c.name = name; components.Add (c); }
+	public Transform transform => (Transform)components[0];
+	public GameObject gameObject => this;
+	public bool activeSelf => active;
+	public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+	public bool CompareTag (string t) => tag == t;
+	public void SetActive (bool value) {
+		if (active == value) return;
+		List<Behaviour> before = value ? null : AllBehaviours ().Where (b => b.isActiveAndEnabled).ToList ();
+		active = value;
+		if (value) foreach (Component c in GetComponentsInChildren<Component> ()) Engine.Activated (c);
+		else foreach (Behaviour b in before) Engine.Send (b, "OnDisable");
+	}
+	IEnumerable<Behaviour> AllBehaviours () => GetComponentsInChildren<Behaviour> (true);
+	public T AddComponent<T> () where T : Component => (T)AddComponent (typeof (T));
+	public Component AddComponent (Type type) {
+		foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent> (true))
+			foreach (Type need in new[] { r.m_Type0, r.m_Type1 }) if (need != null && !GetComponent (need)) AddComponent (need);
+		var c = (Component)Activator.CreateInstance (type, true);
+		Attach (c); c.Created ();
+		if (!isAsset && activeInHierarchy) Engine.Activated (c);
+		return c;
+	}
+	public Component GetComponent (Type type) => components.FirstOrDefault (c => type.IsInstanceOfType (c) && !c.destroyed);
+	public T GetComponent<T> () => (T)(object)GetComponent (typeof (T));
+	public bool TryGetComponent<T> (out T c) { c = GetComponent<T> (); return c != null && (object)c is Component k && k; }
+	public T[] GetComponents<T> () => components.Where (c => !c.destroyed).OfType<T> ().ToArray ();
+	public T GetComponentInChildren<T> (bool includeInactive = false) => GetComponentsInChildren<T> (includeInactive).FirstOrDefault ();
+	public T[] GetComponentsInChildren<T> (bool includeInactive = false) {
+		var list = new List<T> (); Collect (transform, list, includeInactive); return list.ToArray ();
+	}
+	static void Collect<T> (Transform t, List<T> list, bool inactive) {
+		if (!inactive && !t.gameObject.activeSelf) return;
+		list.AddRange (t.gameObject.GetComponents<T> ());
+		foreach (Transform child in t.children.ToArray ()) Collect (child, list, inactive);
+	}
+	public T GetComponentInParent<T> () { for (Transform t = transform; t; t = t.parent) { T c = t.gameObject.GetComponent<T> (); if (c != null && (object)c is Component k && k) return c; } return default; }
+	internal void RemoveComponent (Component c) { components.Remove (c); }
+	internal IEnumerable<Component> AllComponents => components;
+	public static GameObject Find (string name) => Engine.SceneObjects ().SelectMany (g => g.GetComponentsInChildren<Transform> ()).FirstOrDefault (t => t.name == name)?.gameObject;
+	public static GameObject CreatePrimitive (PrimitiveType type) {
+		var g = new GameObject (type.ToString ());
+		g.AddComponent<MeshFilter> ().sharedMesh = Mesh.Primitive (type);
+		g.AddComponent<MeshRenderer> ().sharedMaterial = new Material (Shader.Find ("Standard"));
+		switch (type) {
+		case PrimitiveType.Sphere: g.AddComponent<SphereCollider> (); break;
+		case PrimitiveType.Capsule: case PrimitiveType.Cylinder: g.AddComponent<CapsuleCollider> (); break;
+		case PrimitiveType.Cube: g.AddComponent<BoxCollider> (); break;
+		default: g.AddComponent<MeshCollider> ().sharedMesh = g.GetComponent<MeshFilter> ().sharedMesh; break;
+		}
+		return g;
+	}
+	// Clones a hierarchy with its components' fields; references inside the copied hierarchy point at the copies.
+	internal static GameObject Clone (GameObject source, Transform parent) {
+		var map = new Dictionary<object, object> ();
+		GameObject copy = CloneTree (source, map, parent == null ? Engine.loadingAsset : parent.gameObject.isAsset);
+		foreach (var pair in map) if (pair.Key is Component from && from is not Transform) {
+			var to = (Component)pair.Value;
+			for (Type t = from.GetType (); t != null && t != typeof (Component); t = t.BaseType)
+				foreach (FieldInfo f in t.GetFields (BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+					object v = f.GetValue (from);
+					f.SetValue (to, v != null && map.TryGetValue (v, out object mapped) ? mapped : v);
+				}
+			to.Copied (from);
+		}
+		copy.transform.SetParent (parent, false);
+		copy.transform.localPosition = source.transform.localPosition; copy.transform.localRotation = source.transform.localRotation; copy.transform.localScale = source.transform.localScale;
+		if (!copy.isAsset) foreach (Component c in copy.GetComponentsInChildren<Component> (true)) if (c.gameObject.activeInHierarchy) Engine.Activated (c);
+		return copy;
+	}
+	static GameObject CloneTree (GameObject source, Dictionary<object, object> map, bool asset) {
+		var copy = new GameObject (source.name + (map.Count == 0 ? "(Clone)" : ""), asset) { active = source.active, tag = source.tag, layer = source.layer };
+		map[source] = copy; map[source.transform] = copy.transform;
+		Transform t = copy.transform;
+		t.localPosition = source.transform.localPosition; t.localRotation = source.transform.localRotation; t.localScale = source.transform.localScale;
+		foreach (Component c in source.components.Skip (1)) {
+			var n = (Component)Activator.CreateInstance (c.GetType (), true);
+			copy.Attach (n); map[c] = n;
+		}
+		foreach (Transform child in source.transform.children) {
+			GameObject g = CloneTree (child.gameObject, map, asset);
+			Engine.roots.Remove (g);
+			g.transform.SetParent (t, false);
+		}
+		return copy;
+	}
+	internal override void OnDestroyed () { foreach (Transform child in transform.children.ToArray ()) Engine.DestroyNow (child.gameObject); foreach (Component c in components.ToArray ()) Engine.DestroyNow (c); Engine.roots.Remove (this); }
+}
+
+public class Component : Object {
+	public GameObject gameObject { get; internal set; }
+	public Transform transform => gameObject.transform;
+	public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+	public bool CompareTag (string t) => gameObject.tag == t;
+	public T GetComponent<T> () => gameObject.GetComponent<T> ();
+	public Component GetComponent (Type type) => gameObject.GetComponent (type);
+	public bool TryGetComponent<T> (out T c) => gameObject.TryGetComponent (out c);
+	public T[] GetComponents<T> () => gameObject.GetComponents<T> ();
+	public T GetComponentInChildren<T> (bool includeInactive = false) => gameObject.GetComponentInChildren<T> (includeInactive);
+	public T[] GetComponentsInChildren<T> (bool includeInactive = false) => gameObject.GetComponentsInChildren<T> (includeInactive);
+	public T GetComponentInParent<T> () => gameObject.GetComponentInParent<T> ();
+	internal virtual void Created () { }
+	internal virtual void Copied (Component from) { }
+	internal override void OnDestroyed () { if (gameObject) gameObject.RemoveComponent (this); }
+}
+
+public class Behaviour : Component {
+	bool on = true;
+	public bool enabled {
+		get => on;
+		set { if (on == value) return; on = value; if (gameObject.activeInHierarchy && !gameObject.isAsset) Engine.Send (this, value ? "OnEnable" : "OnDisable"); }
+	}
+	public bool isActiveAndEnabled => on && gameObject.activeInHierarchy && !destroyed;
+}
+
+public class MonoBehaviour : Behaviour {
+	internal bool awoken, started;
+	public bool useGUILayout = true;
+	public void Invoke (string method, float delay) { Engine.Invoke (this, method, delay); }
+	public void CancelInvoke () { Engine.invokes.RemoveAll (i => i.target == this); }
+	public static void print (object message) => Debug.Log (message);
+}
+
+public class Transform : Component, IEnumerable<Transform> {
+	internal readonly List<Transform> children = new List<Transform> ();
+	Transform parentTransform;
+	Vector3 localPos, scale = Vector3.one;
+	Quaternion localRot = Quaternion.identity;
+	internal int version;
+	public Transform parent { get => parentTransform; set => SetParent (value, true); }
+	public Transform root { get { Transform t = this; while (t.parentTransform) t = t.parentTransform; return t; } }
+	public int childCount => children.Count;
+	public Transform GetChild (int i) => children[i];
+	public bool hasChanged { get; set; }
+	void Touch () { hasChanged = true; Engine.transformVersion++; }
+	public Vector3 localPosition { get => localPos; set { localPos = value; Touch (); } }
+	public Quaternion localRotation { get => localRot; set { localRot = value.normalized; Touch (); } }
+	public Vector3 localScale { get => scale; set { scale = value; Touch (); } }
+	public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler (value); }
+	public Matrix4x4 localToWorldMatrix => parentTransform ? parentTransform.localToWorldMatrix * Matrix4x4.TRS (localPos, localRot, scale) : Matrix4x4.TRS (localPos, localRot, scale);
+	public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+	public Vector3 position {
+		get => parentTransform ? parentTransform.localToWorldMatrix.MultiplyPoint3x4 (localPos) : localPos;
+		set => localPosition = parentTransform ? parentTransform.worldToLocalMatrix.MultiplyPoint3x4 (value) : value;
+	}
+	public Quaternion rotation {
+		get => parentTransform ? parentTransform.rotation * localRot : localRot;
+		set => localRotation = parentTransform ? Quaternion.Inverse (parentTransform.rotation) * value : value;
+	}
+	public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler (value); }
+	public Vector3 lossyScale => parentTransform ? Vector3.Scale (parentTransform.lossyScale, scale) : scale;
+	public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation (value); }
+	public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation (Vector3.up, value); }
+	public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation (Vector3.right, value); }
+	public void SetPositionAndRotation (Vector3 p, Quaternion r) { rotation = r; position = p; }
+	public void SetParent (Transform p) => SetParent (p, true);
+	public void SetParent (Transform p, bool worldPositionStays) {
+		Transform np = p ? p : null;
+		if (p == this || ReferenceEquals (np, parentTransform)) return;
+		Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
+		parentTransform?.children.Remove (this);
+		parentTransform = np;
+		if (parentTransform) { parentTransform.children.Add (this); Engine.roots.Remove (gameObject); }
+		else if (!gameObject.isAsset && !Engine.roots.Contains (gameObject)) Engine.roots.Add (gameObject);
+		if (worldPositionStays) {
+			rotation = wr; position = wp;
+			Vector3 ps = parentTransform ? parentTransform.lossyScale : Vector3.one;
+			localScale = new Vector3 (ps.x != 0 ? ws.x / ps.x : 0, ps.y != 0 ? ws.y / ps.y : 0, ps.z != 0 ? ws.z / ps.z : 0);
+		}
+		Touch ();
+	}
+	public Transform Find (string path) {
+		Transform t = this;
+		foreach (string part in path.Split ('/')) { t = t.children.FirstOrDefault (c => c.name == part); if (!t) return null; }
+		return t;
+	}
+	public bool IsChildOf (Transform p) { for (Transform t = this; t; t = t.parentTransform) if (t == p) return true; return false; }
+	public void SetSiblingIndex (int i) { if (!parentTransform) return; parentTransform.children.Remove (this); parentTransform.children.Insert (Math.Clamp (i, 0, parentTransform.children.Count), this); }
+	public Vector3 TransformPoint (Vector3 p) => localToWorldMatrix.MultiplyPoint3x4 (p);
+	public Vector3 InverseTransformPoint (Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4 (p);
+	public Vector3 TransformDirection (Vector3 d) => rotation * d;
+	public Vector3 InverseTransformDirection (Vector3 d) => Quaternion.Inverse (rotation) * d;
+	public Vector3 TransformVector (Vector3 v) => localToWorldMatrix.MultiplyVector (v);
+	public Vector3 InverseTransformVector (Vector3 v) => worldToLocalMatrix.MultiplyVector (v);
+	public void Translate (Vector3 d, Space space = Space.Self) => position += space == Space.Self ? rotation * d : d;
+	public void Rotate (Vector3 euler, Space space = Space.Self) { Quaternion q = Quaternion.Euler (euler); if (space == Space.Self) localRotation = localRot * q; else rotation = q * rotation; }
+	public void Rotate (float x, float y, float z) => Rotate (new Vector3 (x, y, z));
+	public void Rotate (Vector3 axis, float angle, Space space = Space.Self) { if (space == Space.Self) localRotation = localRot * Quaternion.AngleAxis (angle, axis); else rotation = Quaternion.AngleAxis (angle, axis) * rotation; }
+	public void RotateAround (Vector3 point, Vector3 axis, float angle) { Quaternion q = Quaternion.AngleAxis (angle, axis); position = point + q * (position - point); rotation = q * rotation; }
+	public void LookAt (Transform target) => LookAt (target.position, Vector3.up);
+	public void LookAt (Vector3 target) => LookAt (target, Vector3.up);
+	public void LookAt (Vector3 target, Vector3 worldUp) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation (d, worldUp); }
+	public void DetachChildren () { foreach (Transform c in children.ToArray ()) c.SetParent (null); }
+	public IEnumerator<Transform> GetEnumerator () => children.ToList ().GetEnumerator ();
+	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator () => GetEnumerator ();
+}
+}
