@@ -158,7 +158,12 @@ public class GameObject : Object {
 		}
 		return copy;
 	}
-	internal override void OnDestroyed () { foreach (Transform child in transform.children.ToArray ()) Engine.DestroyNow (child.gameObject); foreach (Component c in components.ToArray ()) Engine.DestroyNow (c); Engine.roots.Remove (this); }
+	internal override void OnDestroyed () {
+		foreach (Transform child in transform.children.ToArray ()) Engine.DestroyNow (child.gameObject);
+		foreach (Component c in components.ToArray ()) { c.destroyed = true; c.OnDestroyed (); }
+		transform.parent?.children.Remove (transform);
+		Engine.roots.Remove (this);
+	}
 }
 
 public class Component : Object {
@@ -200,7 +205,6 @@ public class Transform : Component, IEnumerable<Transform> {
 	Transform parentTransform;
 	Vector3 localPos, scale = Vector3.one;
 	Quaternion localRot = Quaternion.identity;
-	internal int version;
 	public Transform parent { get => parentTransform; set => SetParent (value, true); }
 	public Transform root { get { Transform t = this; while (t.parentTransform) t = t.parentTransform; return t; } }
 	public int childCount => children.Count;

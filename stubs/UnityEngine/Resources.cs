@@ -200,7 +200,7 @@ public static class PlayerPrefs {
 
 public static class JsonUtility {
 	// Public fields of [Serializable] types (and Unity's structs), as Unity's serializer writes them.
-	static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, Converters = { new UnityFields<Vector3> (), new UnityFields<Vector2> (), new UnityFields<Color> (), new UnityFields<Quaternion> () } };
+	static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new UnityFields<Vector3> (), new UnityFields<Vector2> (), new UnityFields<Color> (), new UnityFields<Quaternion> () } };
 	static readonly JsonSerializerOptions pretty = new JsonSerializerOptions (options) { WriteIndented = true };
 	public static string ToJson (object o, bool prettyPrint = false) => o == null ? "" : JsonSerializer.Serialize (o, o.GetType (), prettyPrint ? pretty : options);
 	public static T FromJson<T> (string json) => (T)FromJson (json, typeof (T));
@@ -218,7 +218,7 @@ public static class JsonUtility {
 			object v = f.GetValue (o);
 			if (v == null && f.FieldType.IsArray) f.SetValue (o, Array.CreateInstance (f.FieldType.GetElementType (), 0));
 			else if (v == null && f.FieldType == typeof (string)) f.SetValue (o, "");
-			else if (v == null && f.FieldType.IsClass && f.FieldType.IsSerializable && f.FieldType.GetConstructor (Type.EmptyTypes) != null) f.SetValue (o, Activator.CreateInstance (f.FieldType));
+			else if (v == null && f.FieldType.IsClass && Attribute.IsDefined (f.FieldType, typeof (SerializableAttribute)) && f.FieldType.GetConstructor (Type.EmptyTypes) != null) f.SetValue (o, Activator.CreateInstance (f.FieldType));
 			else Fill (v);
 		}
 	}
