@@ -10,10 +10,13 @@ public static class AudioSettings {
 }
 public class AudioListener : Behaviour {
 	public static float volume { get; set; } = 1;
-	public static bool pause { get; set; }
-	internal static void Reset () { volume = 1; pause = false; }
+	static bool paused;
+	// Every source is brought up to date before the pause flag changes, so a pause holds them all.
+	public static bool pause { get => paused; set { if (value != paused) AudioSource.CatchUp (); paused = value; } }
+	internal static void Reset () { volume = 1; paused = false; }
 }
 public class AudioSource : Behaviour {
+	static readonly System.Collections.Generic.List<AudioSource> all = new System.Collections.Generic.List<AudioSource> ();
 	AudioClip playing;
 	float position; double startAt = -1, lastClock;
 	public AudioClip clip { get; set; }
@@ -29,6 +32,8 @@ public class AudioSource : Behaviour {
 	public bool ignoreListenerPause { get; set; }
 	/// <summary>The clips started with PlayOneShot, most recent last (what was "heard").</summary>
 	public System.Collections.Generic.List<AudioClip> OneShots { get; } = new System.Collections.Generic.List<AudioClip> ();
+	internal override void Created () => all.Add (this);
+	internal static void CatchUp () { all.RemoveAll (s => !s); foreach (AudioSource s in all) s.Advance (); }
 	void Advance () {
 		double now = Engine.clock, dt = now - lastClock; lastClock = now;
 		if (playing == null) return;
