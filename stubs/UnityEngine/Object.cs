@@ -24,7 +24,9 @@ public sealed class RequireComponent : Attribute {
 
 public class Object {
 	internal bool destroyed;
-	public string name { get; set; } = "";
+	string ownName = "";
+	// A component's name is its GameObject's, as in Unity.
+	public string name { get => this is Component c && c.gameObject is object ? c.gameObject.name : ownName; set { if (this is Component c && c.gameObject is object) c.gameObject.name = value; else ownName = value; } }
 	public HideFlags hideFlags { get; set; }
 	public int GetInstanceID () => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode (this);
 	static bool Alive (Object o) => o is object && !o.destroyed;
