@@ -29,7 +29,6 @@ public class AudioSource : Behaviour {
 	public float minDistance { get; set; } = 1;
 	public float maxDistance { get; set; } = 500;
 	public AudioRolloffMode rolloffMode { get; set; }
-	public bool ignoreListenerPause { get; set; }
 	/// <summary>The clips started with PlayOneShot, most recent last (what was "heard").</summary>
 	public System.Collections.Generic.List<AudioClip> OneShots { get; } = new System.Collections.Generic.List<AudioClip> ();
 	internal override void Created () => all.Add (this);
@@ -38,7 +37,7 @@ public class AudioSource : Behaviour {
 		double now = Engine.clock, dt = now - lastClock; lastClock = now;
 		if (playing == null) return;
 		if (startAt >= 0) { if (now < startAt) return; dt = now - startAt; startAt = -1; }
-		if (AudioListener.pause && !ignoreListenerPause) return;
+		if (AudioListener.pause) return;
 		position += (float)dt * pitch;
 		if (position >= playing.length) { if (loop && playing.length > 0) position %= playing.length; else { playing = null; position = 0; } }
 	}

@@ -9,7 +9,6 @@ public struct Vector2 : IEquatable<Vector2> {
 	public static Vector2 zero => new Vector2 (0, 0);
 	public static Vector2 one => new Vector2 (1, 1);
 	public static Vector2 up => new Vector2 (0, 1);
-	public static Vector2 down => new Vector2 (0, -1);
 	public static Vector2 right => new Vector2 (1, 0);
 	public static Vector2 left => new Vector2 (-1, 0);
 	public float magnitude => MathF.Sqrt (x * x + y * y);
@@ -67,9 +66,7 @@ public struct Vector3 : IEquatable<Vector3> {
 	public static Vector3 ClampMagnitude (Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 	public static Vector3 Project (Vector3 v, Vector3 n) { float s = Dot (n, n); return s < 1e-12f ? zero : n * (Dot (v, n) / s); }
 	public static Vector3 ProjectOnPlane (Vector3 v, Vector3 n) => v - Project (v, n);
-	public static Vector3 Reflect (Vector3 v, Vector3 n) => v - 2 * Dot (v, n) * n;
 	public static float Angle (Vector3 a, Vector3 b) { float d = MathF.Sqrt (a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : MathF.Acos (Mathf.Clamp (Dot (a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-	public static float SignedAngle (Vector3 a, Vector3 b, Vector3 axis) { float u = Angle (a, b); return Dot (axis, Cross (a, b)) < 0 ? -u : u; }
 	public static Vector3 Slerp (Vector3 a, Vector3 b, float t) => Lerp (a, b, t);
 	public static Vector3 SmoothDamp (Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp (current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
 	public static Vector3 SmoothDamp (Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime, float maxSpeed, float deltaTime) {
@@ -162,7 +159,6 @@ public struct Quaternion : IEquatable<Quaternion> {
 		t = Mathf.Clamp01 (t); if (Dot (a, b) < 0) b = new Quaternion (-b.x, -b.y, -b.z, -b.w);
 		return new Quaternion (a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
 	}
-	public static Quaternion RotateTowards (Quaternion from, Quaternion to, float maxDegrees) { float a = Angle (from, to); return a == 0 ? to : SlerpUnclamped (from, to, MathF.Min (1, maxDegrees / a)); }
 	public static Quaternion operator * (Quaternion a, Quaternion b) => new Quaternion (
 		a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y, a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
 		a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x, a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
@@ -194,10 +190,6 @@ public struct Matrix4x4 {
 		for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) { float s = 0; for (int k = 0; k < 4; k++) s += a[r, k] * b[k, c]; m[r, c] = s; }
 		return m;
 	}
-	public Vector3 MultiplyPoint (Vector3 p) {
-		float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; if (w == 0) w = 1;
-		return new Vector3 (m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23) / w;
-	}
 	public Vector3 MultiplyPoint3x4 (Vector3 p) => new Vector3 (m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
 	public Vector3 MultiplyVector (Vector3 v) => new Vector3 (m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
 	public Matrix4x4 inverse {
@@ -225,10 +217,6 @@ public struct Color {
 	public static Color black => new Color (0, 0, 0);
 	public static Color clear => new Color (0, 0, 0, 0);
 	public static Color red => new Color (1, 0, 0);
-	public static Color green => new Color (0, 1, 0);
-	public static Color blue => new Color (0, 0, 1);
-	public static Color yellow => new Color (1, .92f, .016f);
-	public static Color gray => new Color (.5f, .5f, .5f);
 	public static Color Lerp (Color a, Color b, float t) { t = Mathf.Clamp01 (t); return new Color (a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
 	public static Color operator * (Color a, float d) => new Color (a.r * d, a.g * d, a.b * d, a.a * d);
 	public static Color operator * (Color a, Color b) => new Color (a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
@@ -251,7 +239,6 @@ public static class ColorUtility {
 public struct Rect {
 	public float x, y, width, height;
 	public Rect (float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-	public float xMin => x; public float yMin => y; public float xMax => x + width; public float yMax => y + height;
 	public Vector2 center => new Vector2 (x + width / 2, y + height / 2);
 	public Vector2 position => new Vector2 (x, y);
 	public Vector2 size => new Vector2 (width, height);
@@ -268,8 +255,6 @@ public struct Bounds {
 	public void Encapsulate (Vector3 p) { Vector3 lo = Vector3.Min (min, p), hi = Vector3.Max (max, p); center = (lo + hi) * .5f; extents = (hi - lo) * .5f; }
 	public void Encapsulate (Bounds b) { Encapsulate (b.min); Encapsulate (b.max); }
 	public bool Contains (Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-	public bool Intersects (Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-	public Vector3 ClosestPoint (Vector3 p) => Vector3.Max (min, Vector3.Min (max, p));
 	public override string ToString () => $"Center: {center}, Extents: {extents}";
 }
 
@@ -288,7 +273,6 @@ public struct Plane {
 		if (MathF.Abs (d) < 1e-9f) { enter = 0; return false; }
 		enter = n / d; return enter > 0;
 	}
-	public float GetDistanceToPoint (Vector3 p) => Vector3.Dot (normal, p) + distance;
 }
 
 public static class Mathf {
@@ -313,7 +297,6 @@ public static class Mathf {
 	public static float Exp (float f) => MathF.Exp (f);
 	public static float Log (float f) => MathF.Log (f);
 	public static float Floor (float f) => MathF.Floor (f);
-	public static float Ceil (float f) => MathF.Ceiling (f);
 	public static float Round (float f) => MathF.Round (f);
 	public static int FloorToInt (float f) => (int)MathF.Floor (f);
 	public static int CeilToInt (float f) => (int)MathF.Ceiling (f);
@@ -324,14 +307,10 @@ public static class Mathf {
 	public static float Clamp01 (float v) => v < 0 ? 0 : v > 1 ? 1 : v;
 	public static float Lerp (float a, float b, float t) => a + (b - a) * Clamp01 (t);
 	public static float LerpUnclamped (float a, float b, float t) => a + (b - a) * t;
-	public static float InverseLerp (float a, float b, float v) => a != b ? Clamp01 ((v - a) / (b - a)) : 0;
-	public static float LerpAngle (float a, float b, float t) => a + DeltaAngle (a, b) * Clamp01 (t);
 	public static float MoveTowards (float a, float b, float d) => MathF.Abs (b - a) <= d ? b : a + MathF.Sign (b - a) * d;
 	public static float Repeat (float t, float length) => Clamp (t - MathF.Floor (t / length) * length, 0, length);
-	public static float PingPong (float t, float length) { t = Repeat (t, length * 2); return length - MathF.Abs (t - length); }
 	public static float DeltaAngle (float a, float b) { float d = Repeat (b - a, 360); return d > 180 ? d - 360 : d; }
 	public static float SmoothStep (float from, float to, float t) { t = Clamp01 (t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
-	public static bool Approximately (float a, float b) => MathF.Abs (b - a) < MathF.Max (1e-6f * MathF.Max (MathF.Abs (a), MathF.Abs (b)), 1.1e-44f);
 	public static float SmoothDamp (float current, float target, ref float velocity, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp (current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
 	public static float SmoothDamp (float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime) {
 		smoothTime = MathF.Max (.0001f, smoothTime);
@@ -344,12 +323,6 @@ public static class Mathf {
 		if (original - current > 0 == output > original) { output = original; velocity = deltaTime > 0 ? (output - original) / deltaTime : 0; }
 		return output;
 	}
-	public static float PerlinNoise (float x, float y) {
-		static float Hash (int i, int j) { int h = i * 374761393 + j * 668265263; h = (h ^ (h >> 13)) * 1274126177; return ((h ^ (h >> 16)) & 0xffff) / 65535f; }
-		int xi = FloorToInt (x), yi = FloorToInt (y); float fx = x - xi, fy = y - yi;
-		float u = fx * fx * (3 - 2 * fx), v = fy * fy * (3 - 2 * fy);
-		return LerpUnclamped (LerpUnclamped (Hash (xi, yi), Hash (xi + 1, yi), u), LerpUnclamped (Hash (xi, yi + 1), Hash (xi + 1, yi + 1), u), v);
-	}
 }
 
 public static class Random {
@@ -357,8 +330,5 @@ public static class Random {
 	public static float value => (float)random.NextDouble ();
 	public static float Range (float min, float max) => min + (max - min) * (float)random.NextDouble ();
 	public static int Range (int min, int max) => max <= min ? min : random.Next (min, max);
-	public static void InitState (int seed) { random = new System.Random (seed); }
-	public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3 (Range (-1f, 1f), Range (-1f, 1f), Range (-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
-	public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2 (Range (-1f, 1f), Range (-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
 }
 }

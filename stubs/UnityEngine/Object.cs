@@ -9,7 +9,6 @@ using System.Reflection;
 namespace UnityEngine {
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 public enum Space { World, Self }
-public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
 [AttributeUsage (AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute {
@@ -20,14 +19,12 @@ public sealed class RequireComponent : Attribute {
 [AttributeUsage (AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 [AttributeUsage (AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute (string header) { } }
 [AttributeUsage (AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute (float min, float max) { } }
-[AttributeUsage (AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute (string tooltip) { } }
 
 public class Object {
 	internal bool destroyed;
 	string ownName = "";
 	// A component's name is its GameObject's, as in Unity.
 	public string name { get => this is Component c && c.gameObject is object ? c.gameObject.name : ownName; set { if (this is Component c && c.gameObject is object) c.gameObject.name = value; else ownName = value; } }
-	public HideFlags hideFlags { get; set; }
 	public int GetInstanceID () => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode (this);
 	static bool Alive (Object o) => o is object && !o.destroyed;
 	public static implicit operator bool (Object o) => Alive (o);
@@ -39,8 +36,6 @@ public class Object {
 
 	public static void Destroy (Object o) { if (o is object && !o.destroyed) Engine.pendingDestroy.Add (o); }
 	public static void Destroy (Object o, float delay) { Destroy (o); }
-	public static void DestroyImmediate (Object o) { Engine.DestroyNow (o); }
-	public static void DontDestroyOnLoad (Object o) { }
 	public static T Instantiate<T> (T original) where T : Object => (T)Instantiate ((Object)original, null);
 	public static T Instantiate<T> (T original, Transform parent) where T : Object => (T)Instantiate ((Object)original, parent);
 	public static T Instantiate<T> (T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate (original, position, rotation, null);
@@ -55,7 +50,6 @@ public class Object {
 		if (original is Component c) { GameObject copy = GameObject.Clone (c.gameObject, parent); return copy.GetComponents<Component> ()[Array.IndexOf (c.gameObject.GetComponents<Component> (), c)]; }
 		Object o = (Object)original.MemberwiseClone (); o.destroyed = false; return o;
 	}
-	public static T FindObjectOfType<T> () where T : Object => FindObjectsOfType<T> ().FirstOrDefault ();
 	public static T[] FindObjectsOfType<T> () where T : Object => Engine.SceneObjects ().SelectMany (g => g.GetComponents<Component> ()).OfType<T> ().Where (c => c is not Component k || k.gameObject.activeInHierarchy).ToArray ();
 	internal virtual void OnDestroyed () { }
 }
@@ -196,10 +190,6 @@ public class Behaviour : Component {
 
 public class MonoBehaviour : Behaviour {
 	internal bool awoken, started;
-	public bool useGUILayout = true;
-	public void Invoke (string method, float delay) { Engine.Invoke (this, method, delay); }
-	public void CancelInvoke () { Engine.invokes.RemoveAll (i => i.target == this); }
-	public static void print (object message) => Debug.Log (message);
 }
 
 public class Transform : Component, IEnumerable<Transform> {
@@ -209,14 +199,11 @@ public class Transform : Component, IEnumerable<Transform> {
 	Quaternion localRot = Quaternion.identity;
 	public Transform parent { get => parentTransform; set => SetParent (value, true); }
 	public Transform root { get { Transform t = this; while (t.parentTransform) t = t.parentTransform; return t; } }
-	public int childCount => children.Count;
-	public Transform GetChild (int i) => children[i];
 	public bool hasChanged { get; set; }
 	void Touch () { hasChanged = true; Engine.transformVersion++; }
 	public Vector3 localPosition { get => localPos; set { localPos = value; Touch (); } }
 	public Quaternion localRotation { get => localRot; set { localRot = value.normalized; Touch (); } }
 	public Vector3 localScale { get => scale; set { scale = value; Touch (); } }
-	public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler (value); }
 	public Matrix4x4 localToWorldMatrix => parentTransform ? parentTransform.localToWorldMatrix * Matrix4x4.TRS (localPos, localRot, scale) : Matrix4x4.TRS (localPos, localRot, scale);
 	public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 	public Vector3 position {
@@ -255,22 +242,14 @@ public class Transform : Component, IEnumerable<Transform> {
 		return t;
 	}
 	public bool IsChildOf (Transform p) { for (Transform t = this; t; t = t.parentTransform) if (t == p) return true; return false; }
-	public void SetSiblingIndex (int i) { if (!parentTransform) return; parentTransform.children.Remove (this); parentTransform.children.Insert (Math.Clamp (i, 0, parentTransform.children.Count), this); }
 	public Vector3 TransformPoint (Vector3 p) => localToWorldMatrix.MultiplyPoint3x4 (p);
 	public Vector3 InverseTransformPoint (Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4 (p);
 	public Vector3 TransformDirection (Vector3 d) => rotation * d;
 	public Vector3 InverseTransformDirection (Vector3 d) => Quaternion.Inverse (rotation) * d;
-	public Vector3 TransformVector (Vector3 v) => localToWorldMatrix.MultiplyVector (v);
 	public Vector3 InverseTransformVector (Vector3 v) => worldToLocalMatrix.MultiplyVector (v);
-	public void Translate (Vector3 d, Space space = Space.Self) => position += space == Space.Self ? rotation * d : d;
-	public void Rotate (Vector3 euler, Space space = Space.Self) { Quaternion q = Quaternion.Euler (euler); if (space == Space.Self) localRotation = localRot * q; else rotation = q * rotation; }
-	public void Rotate (float x, float y, float z) => Rotate (new Vector3 (x, y, z));
-	public void Rotate (Vector3 axis, float angle, Space space = Space.Self) { if (space == Space.Self) localRotation = localRot * Quaternion.AngleAxis (angle, axis); else rotation = Quaternion.AngleAxis (angle, axis) * rotation; }
-	public void RotateAround (Vector3 point, Vector3 axis, float angle) { Quaternion q = Quaternion.AngleAxis (angle, axis); position = point + q * (position - point); rotation = q * rotation; }
 	public void LookAt (Transform target) => LookAt (target.position, Vector3.up);
 	public void LookAt (Vector3 target) => LookAt (target, Vector3.up);
 	public void LookAt (Vector3 target, Vector3 worldUp) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation (d, worldUp); }
-	public void DetachChildren () { foreach (Transform c in children.ToArray ()) c.SetParent (null); }
 	public IEnumerator<Transform> GetEnumerator () => children.ToList ().GetEnumerator ();
 	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator () => GetEnumerator ();
 }

@@ -41,15 +41,11 @@ public class Shader : Object {
 		return shaders.TryGetValue (name, out Shader found) ? found : null;
 	}
 	public static void SetGlobalColor (string name, Color c) => globals[name] = c;
-	public static void SetGlobalFloat (string name, float f) => globals[name] = f;
-	public static Color GetGlobalColor (string name) => globals.TryGetValue (name, out object c) && c is Color k ? k : Color.clear;
 }
 
 public class Material : Object {
 	readonly Dictionary<string, object> values = new Dictionary<string, object> ();
 	public Shader shader { get; set; }
-	public int renderQueue { get; set; } = -1;
-	public bool enableInstancing { get; set; }
 	public Material (Shader shader) { this.shader = shader ?? throw new ArgumentNullException (nameof (shader)); name = shader.name; }
 	public Material (Material source) { shader = source.shader; name = source.name; foreach (var p in source.values) values[p.Key] = p.Value; }
 	public Color color { get => GetColor ("_Color"); set => SetColor ("_Color", value); }
@@ -63,8 +59,6 @@ public class Material : Object {
 	public Color GetColor (string name) => values.TryGetValue (name, out object v) && v is Color c ? c : Color.white;
 	public float GetFloat (string name) => values.TryGetValue (name, out object v) && v is float f ? f : 0;
 	public Texture GetTexture (string name) => values.TryGetValue (name, out object v) ? v as Texture : null;
-	public void EnableKeyword (string k) { }
-	public void DisableKeyword (string k) { }
 }
 
 public class MaterialPropertyBlock {
@@ -92,8 +86,6 @@ public class Renderer : Component {
 	public Material[] sharedMaterials { get => (Material[])materials.Clone (); set => materials = (Material[])value.Clone (); }
 	public Material material { get { if (materials.Length > 0 && materials[0] && !materials[0].name.EndsWith (" (Instance)")) materials[0] = new Material (materials[0]) { name = materials[0].name + " (Instance)" }; return sharedMaterial; } set => sharedMaterial = value; }
 	public void SetPropertyBlock (MaterialPropertyBlock b) { block = new MaterialPropertyBlock (); foreach (var p in b.values) block.values[p.Key] = p.Value; }
-	public void GetPropertyBlock (MaterialPropertyBlock b) { b.Clear (); if (block != null) foreach (var p in block.values) b.values[p.Key] = p.Value; }
-	public bool isVisible => enabled && gameObject.activeInHierarchy;
 	public virtual Bounds bounds {
 		get {
 			Mesh m = GetComponent<MeshFilter> ()?.sharedMesh;
@@ -120,7 +112,6 @@ public class LineRenderer : Renderer {
 	public Color startColor { get; set; } = Color.white;
 	public Color endColor { get; set; } = Color.white;
 	public void SetPosition (int i, Vector3 p) => points[i] = p;
-	public Vector3 GetPosition (int i) => points[i];
 	public void SetPositions (Vector3[] p) { for (int i = 0; i < Math.Min (p.Length, points.Length); i++) points[i] = p[i]; }
 }
 public class ParticleSystemRenderer : Renderer { }
@@ -207,7 +198,6 @@ public class Light : Behaviour {
 	public float intensity { get; set; } = 1;
 	public float range { get; set; } = 10;
 	public LightShadows shadows { get; set; }
-	public float shadowStrength { get; set; } = 1;
 }
 
 public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
@@ -219,14 +209,12 @@ public static class RenderSettings {
 	public static Color fogColor { get; set; }
 	public static float fogStartDistance { get; set; }
 	public static float fogEndDistance { get; set; } = 300;
-	public static float fogDensity { get; set; } = .01f;
 	public static Light sun { get; set; }
 	public static Material skybox { get; set; }
 }
 public static class QualitySettings {
 	public static int vSyncCount { get; set; } = 1;
 	public static float shadowDistance { get; set; } = 150;
-	public static int antiAliasing { get; set; }
 }
 public static class SystemInfo {
 	public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
@@ -268,8 +256,6 @@ public class Camera : Behaviour {
 	public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 	public Color backgroundColor { get; set; }
 	public float aspect => (float)Screen.width / Screen.height;
-	public int pixelWidth => Screen.width;
-	public int pixelHeight => Screen.height;
 	public static Camera main => Object.FindObjectsOfType<Camera> ().FirstOrDefault (c => c.enabled && c.CompareTag ("MainCamera"));
 	public Vector3 WorldToScreenPoint (Vector3 p) {
 		Vector3 local = Quaternion.Inverse (transform.rotation) * (p - transform.position);

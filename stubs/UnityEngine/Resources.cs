@@ -18,26 +18,16 @@ public class AudioClip : Object {
 	public float length { get; internal set; }
 	public int frequency { get; internal set; } = 44100;
 	public int channels { get; internal set; } = 1;
-	public int samples => (int)(length * frequency);
-	public static AudioClip Create (string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, length = (float)lengthSamples / frequency, channels = channels, frequency = frequency };
-	public bool SetData (float[] data, int offset) => true;
 }
 public class Texture : Object {
 	public int width { get; internal set; }
 	public int height { get; internal set; }
-	public TextureWrapMode wrapMode { get; set; }
-	public FilterMode filterMode { get; set; }
 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror }
-public enum FilterMode { Point, Bilinear, Trilinear }
 public enum TextureFormat { RGBA32 = 4, RGB24 = 3 }
 public class Texture2D : Texture {
 	Color[] pixels;
 	public Texture2D (int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
 	public Texture2D (int width, int height, TextureFormat format, bool mipChain) : this (width, height) { }
-	public void SetPixel (int x, int y, Color c) { pixels[y * width + x] = c; }
-	public Color GetPixel (int x, int y) => pixels[Mathf.Clamp (y, 0, height - 1) * width + Mathf.Clamp (x, 0, width - 1)];
-	public void SetPixels (Color[] c) { pixels = (Color[])c.Clone (); }
 	public void Apply () { }
 	public static Texture2D whiteTexture { get { var t = new Texture2D (4, 4); for (int i = 0; i < 16; i++) t.pixels[i] = Color.white; return t; } }
 }
@@ -69,7 +59,6 @@ public class Mesh : Object {
 		for (int i = 0; i + 2 < tris.Length; i += 3) { Vector3 f = Vector3.Cross (verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]); n[tris[i]] += f; n[tris[i + 1]] += f; n[tris[i + 2]] += f; }
 		normals = n.Select (v => v.normalized).ToArray ();
 	}
-	public void MarkDynamic () { }
 	internal static Mesh Primitive (PrimitiveType type) {
 		var v = new List<Vector3> (); var t = new List<int> ();
 		void Quad (Vector3 a, Vector3 b, Vector3 c, Vector3 d) { int i = v.Count; v.AddRange (new[] { a, b, c, d }); t.AddRange (new[] { i, i + 1, i + 2, i, i + 2, i + 3 }); }
@@ -192,7 +181,6 @@ public static class PlayerPrefs {
 	public static int GetInt (string key, int fallback = 0) => Values.TryGetValue (key, out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32 (out int v) ? v : fallback;
 	public static float GetFloat (string key, float fallback = 0) => Values.TryGetValue (key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetSingle () : fallback;
 	public static void DeleteKey (string key) => Values.Remove (key);
-	public static void DeleteAll () => Values.Clear ();
 	public static void Save () { Directory.CreateDirectory (Path.GetDirectoryName (File)); System.IO.File.WriteAllText (File, JsonSerializer.Serialize (Values)); }
 	/// <summary>Forgets what was read, so the next call reads the file again (tests).</summary>
 	public static void Reload () => values = null;
