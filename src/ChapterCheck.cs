@@ -22,6 +22,8 @@ namespace Zhuangzi
             Directory.CreateDirectory(output); started = since = Time.unscaledTime; firstFrame = Time.frameCount;
             if (Array.IndexOf(args, "-chapterVisualCheck") >= 0) { stage = 100; }
             if (Application.platform == RuntimePlatform.OSXPlayer) DreamBeginCheck();
+            // On Linux lifting every key starts the key helper now, before any timed stage needs it.
+            else if (Application.platform == RuntimePlatform.LinuxPlayer) Release();
             int start = Array.IndexOf(args, "-chapterStart");
             if (start >= 0)
             {
