@@ -1,3 +1,4 @@
+// Placeholder shader for the engine stand-in (nothing is rendered): a small working ShaderLab shader with the properties the game sets.
 Shader "Lanting/AICharacter"
 {
     Properties
