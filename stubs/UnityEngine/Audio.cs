@@ -29,8 +29,6 @@ public class AudioSource : Behaviour {
 	public float minDistance { get; set; } = 1;
 	public float maxDistance { get; set; } = 500;
 	public AudioRolloffMode rolloffMode { get; set; }
-	/// <summary>The clips started with PlayOneShot, most recent last (what was "heard").</summary>
-	public System.Collections.Generic.List<AudioClip> OneShots { get; } = new System.Collections.Generic.List<AudioClip> ();
 	internal override void Created () => all.Add (this);
 	internal static void CatchUp () { all.RemoveAll (s => !s); foreach (AudioSource s in all) s.Advance (); }
 	void Advance () {
@@ -46,6 +44,6 @@ public class AudioSource : Behaviour {
 	public void Play () { Advance (); playing = clip; position = 0; startAt = -1; }
 	public void PlayScheduled (double at) { Advance (); playing = clip; position = 0; startAt = at; }
 	public void Stop () { Advance (); playing = null; position = 0; startAt = -1; }
-	public void PlayOneShot (AudioClip c, float volumeScale = 1) { if (c) OneShots.Add (c); }
+	public void PlayOneShot (AudioClip c, float volumeScale = 1) { }
 }
 }

@@ -7,7 +7,6 @@ using System.Text;
 
 namespace UnityEngine {
 public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
 public class RectOffset {
@@ -22,16 +21,14 @@ public class GUIStyleState {
 public class GUIStyle {
 	public Font font;
 	public int fontSize;
-	public FontStyle fontStyle;
-	public bool wordWrap, richText = true;
+	public bool wordWrap;
 	public TextAnchor alignment;
-	public RectOffset padding = new RectOffset (), margin = new RectOffset ();
+	public RectOffset padding = new RectOffset ();
 	public GUIStyleState normal = new GUIStyleState (), hover = new GUIStyleState (), active = new GUIStyleState (), focused = new GUIStyleState ();
 	public GUIStyle () { }
 	public GUIStyle (GUIStyle other) {
-		font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; richText = other.richText; alignment = other.alignment;
+		font = other.font; fontSize = other.fontSize; wordWrap = other.wordWrap; alignment = other.alignment;
 		padding = new RectOffset (other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-		margin = new RectOffset (other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
 		normal = Copy (other.normal); hover = Copy (other.hover); active = Copy (other.active); focused = Copy (other.focused);
 		static GUIStyleState Copy (GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
 	}
@@ -39,7 +36,6 @@ public class GUIStyle {
 public class GUISkin {
 	public GUIStyle label = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
 	public GUIStyle button = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.MiddleCenter };
-	public GUIStyle box = new GUIStyle { normal = { textColor = Color.white } };
 }
 
 public static class GUI {
@@ -48,7 +44,6 @@ public static class GUI {
 	public static GUISkin skin { get; set; } = new GUISkin ();
 	public static Color color { get; set; } = Color.white;
 	public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-	public static bool enabled { get; set; } = true;
 	/// <summary>The text that the last frame's OnGUI drew, one item a line.</summary>
 	public static string Screen { get; private set; } = "";
 	public static void Label (Rect r, string text) => Label (r, text, skin.label);
@@ -56,12 +51,11 @@ public static class GUI {
 	public static bool Button (Rect r, string text) => Button (r, text, skin.button);
 	public static bool Button (Rect r, string text, GUIStyle style) {
 		drawn.Add ("[" + text + "]");
-		if (!enabled || !Input.GetMouseButtonDown (0)) return false;
+		if (!Input.GetMouseButtonDown (0)) return false;
 		Vector3 m = Input.mousePosition;
 		Vector3 p = matrix.inverse.MultiplyPoint3x4 (new Vector3 (m.x, UnityEngine.Screen.height - m.y, 0));
 		return r.Contains (new Vector2 (p.x, p.y));
 	}
-	public static void Box (Rect r, string text) => Label (r, text);
 	public static void DrawTexture (Rect r, Texture t) { }
 	public static void DrawTexture (Rect r, Texture t, ScaleMode mode) { }
 	internal static void BeginFrame () { drawn.Clear (); matrix = Matrix4x4.identity; color = Color.white; }

@@ -8,7 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine {
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-public enum Space { World, Self }
 
 [AttributeUsage (AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute {
@@ -25,13 +24,12 @@ public class Object {
 	string ownName = "";
 	// A component's name is its GameObject's, as in Unity.
 	public string name { get => this is Component c && c.gameObject is object ? c.gameObject.name : ownName; set { if (this is Component c && c.gameObject is object) c.gameObject.name = value; else ownName = value; } }
-	public int GetInstanceID () => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode (this);
 	static bool Alive (Object o) => o is object && !o.destroyed;
 	public static implicit operator bool (Object o) => Alive (o);
 	public static bool operator == (Object a, Object b) => Alive (a) || Alive (b) ? ReferenceEquals (a, b) : true;
 	public static bool operator != (Object a, Object b) => !(a == b);
 	public override bool Equals (object o) => o is Object other ? this == other : o == null && !Alive (this);
-	public override int GetHashCode () => GetInstanceID ();
+	public override int GetHashCode () => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode (this);
 	public override string ToString () => name + " (" + GetType ().Name + ")";
 
 	public static void Destroy (Object o) { if (o is object && !o.destroyed) Engine.pendingDestroy.Add (o); }
@@ -50,7 +48,6 @@ public class Object {
 		if (original is Component c) { GameObject copy = GameObject.Clone (c.gameObject, parent); return copy.GetComponents<Component> ()[Array.IndexOf (c.gameObject.GetComponents<Component> (), c)]; }
 		Object o = (Object)original.MemberwiseClone (); o.destroyed = false; return o;
 	}
-	public static T[] FindObjectsOfType<T> () where T : Object => Engine.SceneObjects ().SelectMany (g => g.GetComponents<Component> ()).OfType<T> ().Where (c => c is not Component k || k.gameObject.activeInHierarchy).ToArray ();
 	internal virtual void OnDestroyed () { }
 }
 
@@ -68,7 +65,7 @@ public class GameObject : Object {
 		var t = new Transform (); Attach (t);
 		if (!asset) Engine.roots.Add (this);
 	}
-	void Attach (Component c) { c.gameObject = this; c.name = name; components.Add (c); }
+	void Attach (Component c) { c.gameObject = this; components.Add (c); }
 	public Transform transform => (Transform)components[0];
 	public GameObject gameObject => this;
 	public bool activeSelf => active;
@@ -93,7 +90,6 @@ public class GameObject : Object {
 	}
 	public Component GetComponent (Type type) => components.FirstOrDefault (c => type.IsInstanceOfType (c) && !c.destroyed);
 	public T GetComponent<T> () => (T)(object)GetComponent (typeof (T));
-	public bool TryGetComponent<T> (out T c) { c = GetComponent<T> (); return c != null && (object)c is Component k && k; }
 	public T[] GetComponents<T> () => components.Where (c => !c.destroyed).OfType<T> ().ToArray ();
 	public T GetComponentInChildren<T> (bool includeInactive = false) => GetComponentsInChildren<T> (includeInactive).FirstOrDefault ();
 	public T[] GetComponentsInChildren<T> (bool includeInactive = false) {
@@ -106,8 +102,6 @@ public class GameObject : Object {
 	}
 	public T GetComponentInParent<T> () { for (Transform t = transform; t; t = t.parent) { T c = t.gameObject.GetComponent<T> (); if (c != null && (object)c is Component k && k) return c; } return default; }
 	internal void RemoveComponent (Component c) { components.Remove (c); }
-	internal IEnumerable<Component> AllComponents => components;
-	public static GameObject Find (string name) => Engine.SceneObjects ().SelectMany (g => g.GetComponentsInChildren<Transform> ()).FirstOrDefault (t => t.name == name)?.gameObject;
 	public static GameObject CreatePrimitive (PrimitiveType type) {
 		var g = new GameObject (type.ToString ());
 		g.AddComponent<MeshFilter> ().sharedMesh = Mesh.Primitive (type);
@@ -134,7 +128,6 @@ public class GameObject : Object {
 			to.Copied (from);
 		}
 		copy.transform.SetParent (parent, false);
-		copy.transform.localPosition = source.transform.localPosition; copy.transform.localRotation = source.transform.localRotation; copy.transform.localScale = source.transform.localScale;
 		if (!copy.isAsset) foreach (Component c in copy.GetComponentsInChildren<Component> (true)) if (c.gameObject.activeInHierarchy) Engine.Activated (c);
 		return copy;
 	}
@@ -169,7 +162,6 @@ public class Component : Object {
 	public bool CompareTag (string t) => gameObject.tag == t;
 	public T GetComponent<T> () => gameObject.GetComponent<T> ();
 	public Component GetComponent (Type type) => gameObject.GetComponent (type);
-	public bool TryGetComponent<T> (out T c) => gameObject.TryGetComponent (out c);
 	public T[] GetComponents<T> () => gameObject.GetComponents<T> ();
 	public T GetComponentInChildren<T> (bool includeInactive = false) => gameObject.GetComponentInChildren<T> (includeInactive);
 	public T[] GetComponentsInChildren<T> (bool includeInactive = false) => gameObject.GetComponentsInChildren<T> (includeInactive);
@@ -199,8 +191,7 @@ public class Transform : Component, IEnumerable<Transform> {
 	Quaternion localRot = Quaternion.identity;
 	public Transform parent { get => parentTransform; set => SetParent (value, true); }
 	public Transform root { get { Transform t = this; while (t.parentTransform) t = t.parentTransform; return t; } }
-	public bool hasChanged { get; set; }
-	void Touch () { hasChanged = true; Engine.transformVersion++; }
+	void Touch () => Engine.transformVersion++;
 	public Vector3 localPosition { get => localPos; set { localPos = value; Touch (); } }
 	public Quaternion localRotation { get => localRot; set { localRot = value.normalized; Touch (); } }
 	public Vector3 localScale { get => scale; set { scale = value; Touch (); } }

@@ -57,7 +57,6 @@ public class Material : Object {
 	public void SetVector (string name, Vector4 v) => values[name] = v;
 	public void SetTexture (string name, Texture t) => values[name] = t;
 	public Color GetColor (string name) => values.TryGetValue (name, out object v) && v is Color c ? c : Color.white;
-	public float GetFloat (string name) => values.TryGetValue (name, out object v) && v is float f ? f : 0;
 	public Texture GetTexture (string name) => values.TryGetValue (name, out object v) ? v as Texture : null;
 }
 
@@ -66,8 +65,6 @@ public class MaterialPropertyBlock {
 	public void SetColor (string name, Color c) => values[name] = c;
 	public void SetFloat (string name, float f) => values[name] = f;
 	public void SetVector (string name, Vector4 v) => values[name] = v;
-	public float GetFloat (string name) => values.TryGetValue (name, out object v) && v is float f ? f : 0;
-	public Color GetColor (string name) => values.TryGetValue (name, out object v) && v is Color c ? c : Color.clear;
 	public void Clear () => values.Clear ();
 }
 
@@ -79,12 +76,15 @@ public class MeshFilter : Component {
 public class Renderer : Component {
 	Material[] materials = new Material[0];
 	MaterialPropertyBlock block;
+	Material instance;
 	public bool enabled { get; set; } = true;
 	public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 	public bool receiveShadows { get; set; } = true;
 	public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = new[] { value }; }
 	public Material[] sharedMaterials { get => (Material[])materials.Clone (); set => materials = (Material[])value.Clone (); }
-	public Material material { get { if (materials.Length > 0 && materials[0] && !materials[0].name.EndsWith (" (Instance)")) materials[0] = new Material (materials[0]) { name = materials[0].name + " (Instance)" }; return sharedMaterial; } set => sharedMaterial = value; }
+	// The first read of material gives this renderer its own copy, as Unity does.
+	public Material material { get { if (materials.Length > 0 && materials[0] && materials[0] != instance) materials[0] = instance = new Material (materials[0]) { name = materials[0].name + " (Instance)" }; return sharedMaterial; } set => sharedMaterial = value; }
+	internal override void Copied (Component from) { materials = (Material[])materials.Clone (); instance = null; }
 	public void SetPropertyBlock (MaterialPropertyBlock b) { block = new MaterialPropertyBlock (); foreach (var p in b.values) block.values[p.Key] = p.Value; }
 	public virtual Bounds bounds {
 		get {
@@ -256,7 +256,10 @@ public class Camera : Behaviour {
 	public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 	public Color backgroundColor { get; set; }
 	public float aspect => (float)Screen.width / Screen.height;
-	public static Camera main => Object.FindObjectsOfType<Camera> ().FirstOrDefault (c => c.enabled && c.CompareTag ("MainCamera"));
+	static readonly List<Camera> all = new List<Camera> ();
+	internal override void Created () => all.Add (this);
+	internal override void Copied (Component from) => all.Add (this);
+	public static Camera main { get { all.RemoveAll (c => !c); return all.FirstOrDefault (c => c.isActiveAndEnabled && c.CompareTag ("MainCamera") && !c.gameObject.isAsset); } }
 	public Vector3 WorldToScreenPoint (Vector3 p) {
 		Vector3 local = Quaternion.Inverse (transform.rotation) * (p - transform.position);
 		float f = 1 / Mathf.Tan (fieldOfView * Mathf.Deg2Rad / 2), z = local.z;

@@ -16,20 +16,14 @@ public class TextAsset : Object {
 }
 public class AudioClip : Object {
 	public float length { get; internal set; }
-	public int frequency { get; internal set; } = 44100;
-	public int channels { get; internal set; } = 1;
 }
 public class Texture : Object {
 	public int width { get; internal set; }
 	public int height { get; internal set; }
 }
-public enum TextureFormat { RGBA32 = 4, RGB24 = 3 }
 public class Texture2D : Texture {
-	Color[] pixels;
-	public Texture2D (int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-	public Texture2D (int width, int height, TextureFormat format, bool mipChain) : this (width, height) { }
-	public void Apply () { }
-	public static Texture2D whiteTexture { get { var t = new Texture2D (4, 4); for (int i = 0; i < 16; i++) t.pixels[i] = Color.white; return t; } }
+	public Texture2D (int width, int height) { this.width = width; this.height = height; }
+	public static Texture2D whiteTexture { get; } = new Texture2D (4, 4);
 }
 public class Font : Object { }
 
@@ -134,7 +128,7 @@ public static class Resources {
 			else if (id == "data") { data = size; break; }
 			else r.BaseStream.Seek (size, SeekOrigin.Current);
 		}
-		return new AudioClip { channels = channels, frequency = rate, length = (float)data / (channels * bits / 8) / rate };
+		return new AudioClip { length = (float)data / (channels * bits / 8) / rate };
 	}
 	static Texture2D Png (string file) {
 		byte[] b = File.ReadAllBytes (file);
