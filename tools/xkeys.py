@@ -18,21 +18,15 @@ xtst.XTestFakeKeyEvent.argtypes = [ctypes.c_void_p, ctypes.c_uint, ctypes.c_int,
 
 # macOS virtual key code -> X keysym.
 KEYSYMS = {
-    0: 0x61,     # A
-    1: 0x73,     # S
-    2: 0x64,     # D
     4: 0x68,     # H
     13: 0x77,    # W
     14: 0x65,    # E
-    15: 0x72,    # R
     18: 0x31,    # 1
-    19: 0x32,    # 2
     36: 0xff0d,  # Return
     38: 0x6a,    # J
     46: 0x6d,    # M
     48: 0xff09,  # Tab
     49: 0x20,    # space
-    53: 0xff1b,  # Escape
     56: 0xffe1,  # Shift_L
     123: 0xff51,  # Left
     124: 0xff53,  # Right

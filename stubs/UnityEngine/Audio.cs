@@ -23,8 +23,6 @@ public class AudioSource : Behaviour {
 	public float volume { get; set; } = 1;
 	public float pitch { get; set; } = 1;
 	public bool loop { get; set; }
-	public bool playOnAwake { get; set; } = true;
-	public bool mute { get; set; }
 	public float spatialBlend { get; set; }
 	public float minDistance { get; set; } = 1;
 	public float maxDistance { get; set; } = 500;

@@ -46,9 +46,7 @@ public static class GUI {
 	public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 	/// <summary>The text that the last frame's OnGUI drew, one item a line.</summary>
 	public static string Screen { get; private set; } = "";
-	public static void Label (Rect r, string text) => Label (r, text, skin.label);
 	public static void Label (Rect r, string text, GUIStyle style) { if (!string.IsNullOrEmpty (text)) drawn.Add (text); }
-	public static bool Button (Rect r, string text) => Button (r, text, skin.button);
 	public static bool Button (Rect r, string text, GUIStyle style) {
 		drawn.Add ("[" + text + "]");
 		if (!Input.GetMouseButtonDown (0)) return false;

@@ -119,10 +119,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held(key);
         public static bool GetKeyDown(KeyCode key) => Held(key) && !Was(key);
-        public static bool GetKeyUp(KeyCode key) => !Held(key) && Was(key);
         public static bool GetMouseButton(int button) => button >= 0 && button <= 2 && GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => button >= 0 && button <= 2 && GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => button >= 0 && button <= 2 && GetKeyUp(KeyCode.Mouse0 + button);
 
         /// <summary>Pointer in pixels, origin at the bottom-left of the screen, z = 0.</summary>
         public static Vector3 mousePosition => position;
@@ -135,12 +133,6 @@ namespace UnityEngine
         {
             int k = (int)key;
             if (k > 0 && k < Size) testHeld[k] = held;
-        }
-
-        /// <summary>A test holds or releases mouse button 0, 1 or 2 (same as SetKey(KeyCode.Mouse0 + button)).</summary>
-        public static void SetMouseButton(int button, bool held)
-        {
-            if (button >= 0 && button <= 2) SetKey(KeyCode.Mouse0 + button, held);
         }
 
         /// <summary>A test places the pointer (Unity pixels); it replaces the X pointer position from the next NewFrame on.</summary>

@@ -1,9 +1,9 @@
-// Stand-in of Unity's math types (Vector2/3/4, Quaternion, Matrix4x4, Color, Rect, Bounds, Ray, Plane, Mathf,
+// Stand-in of Unity's math types (Vector2/3, Quaternion, Matrix4x4, Color, Rect, Bounds, Ray, Plane, Mathf,
 // Random): plain own code with Unity's conventions (left-handed, degrees, ZXY Euler order).
 using System;
 
 namespace UnityEngine {
-public struct Vector2 : IEquatable<Vector2> {
+public struct Vector2 {
 	public float x, y;
 	public Vector2 (float x, float y) { this.x = x; this.y = y; }
 	public static Vector2 zero => new Vector2 (0, 0);
@@ -13,28 +13,13 @@ public struct Vector2 : IEquatable<Vector2> {
 	public static Vector2 left => new Vector2 (-1, 0);
 	public float magnitude => MathF.Sqrt (x * x + y * y);
 	public float sqrMagnitude => x * x + y * y;
-	public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-	public float this [int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
 	public static float Distance (Vector2 a, Vector2 b) => (a - b).magnitude;
-	public static float Dot (Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-	public static Vector2 Lerp (Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01 (t); return a + (b - a) * t; }
 	public static Vector2 MoveTowards (Vector2 a, Vector2 b, float d) { Vector2 v = b - a; float m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
-	public static Vector2 ClampMagnitude (Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 	public static Vector2 operator + (Vector2 a, Vector2 b) => new Vector2 (a.x + b.x, a.y + b.y);
 	public static Vector2 operator - (Vector2 a, Vector2 b) => new Vector2 (a.x - b.x, a.y - b.y);
 	public static Vector2 operator - (Vector2 a) => new Vector2 (-a.x, -a.y);
 	public static Vector2 operator * (Vector2 a, float d) => new Vector2 (a.x * d, a.y * d);
-	public static Vector2 operator * (float d, Vector2 a) => new Vector2 (a.x * d, a.y * d);
-	public static Vector2 operator * (Vector2 a, Vector2 b) => new Vector2 (a.x * b.x, a.y * b.y);
 	public static Vector2 operator / (Vector2 a, float d) => new Vector2 (a.x / d, a.y / d);
-	public static bool operator == (Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-	public static bool operator != (Vector2 a, Vector2 b) => !(a == b);
-	public static implicit operator Vector3 (Vector2 v) => new Vector3 (v.x, v.y, 0);
-	public static implicit operator Vector2 (Vector3 v) => new Vector2 (v.x, v.y);
-	public bool Equals (Vector2 o) => x == o.x && y == o.y;
-	public override bool Equals (object o) => o is Vector2 v && Equals (v);
-	public override int GetHashCode () => HashCode.Combine (x, y);
-	public override string ToString () => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3 : IEquatable<Vector3> {
@@ -53,21 +38,17 @@ public struct Vector3 : IEquatable<Vector3> {
 	public float sqrMagnitude => x * x + y * y + z * z;
 	public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
 	public void Normalize () { this = normalized; }
-	public float this [int i] { get => i == 0 ? x : i == 1 ? y : z; set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; } }
 	public static float Distance (Vector3 a, Vector3 b) => (a - b).magnitude;
 	public static float Dot (Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 	public static Vector3 Cross (Vector3 a, Vector3 b) => new Vector3 (a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 	public static Vector3 Scale (Vector3 a, Vector3 b) => new Vector3 (a.x * b.x, a.y * b.y, a.z * b.z);
 	public static Vector3 Lerp (Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01 (t); return a + (b - a) * t; }
-	public static Vector3 LerpUnclamped (Vector3 a, Vector3 b, float t) => a + (b - a) * t;
 	public static Vector3 Min (Vector3 a, Vector3 b) => new Vector3 (MathF.Min (a.x, b.x), MathF.Min (a.y, b.y), MathF.Min (a.z, b.z));
 	public static Vector3 Max (Vector3 a, Vector3 b) => new Vector3 (MathF.Max (a.x, b.x), MathF.Max (a.y, b.y), MathF.Max (a.z, b.z));
 	public static Vector3 MoveTowards (Vector3 a, Vector3 b, float d) { Vector3 v = b - a; float m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
 	public static Vector3 ClampMagnitude (Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 	public static Vector3 Project (Vector3 v, Vector3 n) { float s = Dot (n, n); return s < 1e-12f ? zero : n * (Dot (v, n) / s); }
 	public static Vector3 ProjectOnPlane (Vector3 v, Vector3 n) => v - Project (v, n);
-	public static float Angle (Vector3 a, Vector3 b) { float d = MathF.Sqrt (a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : MathF.Acos (Mathf.Clamp (Dot (a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-	public static Vector3 Slerp (Vector3 a, Vector3 b, float t) => Lerp (a, b, t);
 	public static Vector3 SmoothDamp (Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp (current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
 	public static Vector3 SmoothDamp (Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime, float maxSpeed, float deltaTime) {
 		Vector3 r;
@@ -92,14 +73,7 @@ public struct Vector3 : IEquatable<Vector3> {
 	public override string ToString () => $"({x:F2}, {y:F2}, {z:F2})";
 }
 
-public struct Vector4 {
-	public float x, y, z, w;
-	public Vector4 (float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-	public static implicit operator Vector4 (Vector3 v) => new Vector4 (v.x, v.y, v.z, 0);
-	public static implicit operator Vector3 (Vector4 v) => new Vector3 (v.x, v.y, v.z);
-}
-
-public struct Quaternion : IEquatable<Quaternion> {
+public struct Quaternion {
 	public float x, y, z, w;
 	public Quaternion (float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 	public static Quaternion identity => new Quaternion (0, 0, 0, 1);
@@ -111,17 +85,6 @@ public struct Quaternion : IEquatable<Quaternion> {
 	// Unity applies Z, then X, then Y.
 	public static Quaternion Euler (float x, float y, float z) => AngleAxis (y, Vector3.up) * AngleAxis (x, Vector3.right) * AngleAxis (z, Vector3.forward);
 	public static Quaternion Euler (Vector3 e) => Euler (e.x, e.y, e.z);
-	public Vector3 eulerAngles {
-		get {
-			Vector3 f = this * Vector3.forward, u = this * Vector3.up, r = this * Vector3.right;
-			float ex = MathF.Asin (Mathf.Clamp (-f.y, -1, 1));
-			float ey, ez;
-			if (MathF.Abs (f.y) < .9999f) { ey = MathF.Atan2 (f.x, f.z); ez = MathF.Atan2 (r.y, u.y); }
-			else { ey = MathF.Atan2 (-r.z, r.x); ez = 0; }
-			return new Vector3 (Mathf.Repeat (ex * Mathf.Rad2Deg, 360), Mathf.Repeat (ey * Mathf.Rad2Deg, 360), Mathf.Repeat (ez * Mathf.Rad2Deg, 360));
-		}
-		set { this = Euler (value); }
-	}
 	public Quaternion normalized { get { float m = MathF.Sqrt (x * x + y * y + z * z + w * w); return m < 1e-9f ? identity : new Quaternion (x / m, y / m, z / m, w / m); } }
 	public static Quaternion Inverse (Quaternion q) => new Quaternion (-q.x, -q.y, -q.z, q.w);
 	public static float Dot (Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -143,11 +106,6 @@ public struct Quaternion : IEquatable<Quaternion> {
 		else { float s = MathF.Sqrt (1 + m22 - m00 - m11) * 2; q = new Quaternion ((m02 + m20) / s, (m12 + m21) / s, .25f * s, (m10 - m01) / s); }
 		return q.normalized;
 	}
-	public static Quaternion FromToRotation (Vector3 a, Vector3 b) {
-		a = a.normalized; b = b.normalized; float d = Vector3.Dot (a, b);
-		if (d < -.999999f) { Vector3 axis = Vector3.Cross (Vector3.right, a); if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross (Vector3.up, a); return AngleAxis (180, axis); }
-		Vector3 c = Vector3.Cross (a, b); return new Quaternion (c.x, c.y, c.z, 1 + d).normalized;
-	}
 	public static Quaternion Slerp (Quaternion a, Quaternion b, float t) => SlerpUnclamped (a, b, Mathf.Clamp01 (t));
 	public static Quaternion SlerpUnclamped (Quaternion a, Quaternion b, float t) {
 		float d = Dot (a, b); if (d < 0) { b = new Quaternion (-b.x, -b.y, -b.z, -b.w); d = -d; }
@@ -166,12 +124,6 @@ public struct Quaternion : IEquatable<Quaternion> {
 		Vector3 u = new Vector3 (q.x, q.y, q.z), t = 2 * Vector3.Cross (u, v);
 		return v + q.w * t + Vector3.Cross (u, t);
 	}
-	public static bool operator == (Quaternion a, Quaternion b) => Dot (a, b) > .999999f;
-	public static bool operator != (Quaternion a, Quaternion b) => !(a == b);
-	public bool Equals (Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-	public override bool Equals (object o) => o is Quaternion q && Equals (q);
-	public override int GetHashCode () => HashCode.Combine (x, y, z, w);
-	public override string ToString () => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
 }
 
 public struct Matrix4x4 {
@@ -215,14 +167,7 @@ public struct Color {
 	public Color (float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
 	public static Color white => new Color (1, 1, 1);
 	public static Color black => new Color (0, 0, 0);
-	public static Color clear => new Color (0, 0, 0, 0);
-	public static Color red => new Color (1, 0, 0);
 	public static Color Lerp (Color a, Color b, float t) { t = Mathf.Clamp01 (t); return new Color (a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
-	public static Color operator * (Color a, float d) => new Color (a.r * d, a.g * d, a.b * d, a.a * d);
-	public static Color operator * (Color a, Color b) => new Color (a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-	public static Color operator + (Color a, Color b) => new Color (a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-	public static implicit operator Vector4 (Color c) => new Vector4 (c.r, c.g, c.b, c.a);
-	public override string ToString () => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public static class ColorUtility {
@@ -239,11 +184,7 @@ public static class ColorUtility {
 public struct Rect {
 	public float x, y, width, height;
 	public Rect (float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-	public Vector2 center => new Vector2 (x + width / 2, y + height / 2);
-	public Vector2 position => new Vector2 (x, y);
-	public Vector2 size => new Vector2 (width, height);
 	public bool Contains (Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
-	public override string ToString () => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
 }
 
 public struct Bounds {
@@ -253,9 +194,6 @@ public struct Bounds {
 	public Vector3 min => center - extents;
 	public Vector3 max => center + extents;
 	public void Encapsulate (Vector3 p) { Vector3 lo = Vector3.Min (min, p), hi = Vector3.Max (max, p); center = (lo + hi) * .5f; extents = (hi - lo) * .5f; }
-	public void Encapsulate (Bounds b) { Encapsulate (b.min); Encapsulate (b.max); }
-	public bool Contains (Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-	public override string ToString () => $"Center: {center}, Extents: {extents}";
 }
 
 public struct Ray {
@@ -276,42 +214,30 @@ public struct Plane {
 }
 
 public static class Mathf {
-	public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180, Rad2Deg = 180 / MathF.PI, Infinity = float.PositiveInfinity, Epsilon = float.Epsilon;
+	public const float PI = MathF.PI, Deg2Rad = MathF.PI / 180, Rad2Deg = 180 / MathF.PI;
 	public static float Sin (float f) => MathF.Sin (f);
 	public static float Cos (float f) => MathF.Cos (f);
 	public static float Tan (float f) => MathF.Tan (f);
 	public static float Asin (float f) => MathF.Asin (f);
-	public static float Acos (float f) => MathF.Acos (f);
-	public static float Atan (float f) => MathF.Atan (f);
 	public static float Atan2 (float y, float x) => MathF.Atan2 (y, x);
 	public static float Sqrt (float f) => MathF.Sqrt (f);
 	public static float Abs (float f) => MathF.Abs (f);
-	public static int Abs (int f) => Math.Abs (f);
 	public static float Min (float a, float b) => a < b ? a : b;
-	public static float Min (params float[] v) { float m = v[0]; foreach (float f in v) if (f < m) m = f; return m; }
 	public static int Min (int a, int b) => a < b ? a : b;
 	public static float Max (float a, float b) => a > b ? a : b;
-	public static float Max (params float[] v) { float m = v[0]; foreach (float f in v) if (f > m) m = f; return m; }
 	public static int Max (int a, int b) => a > b ? a : b;
 	public static float Pow (float f, float p) => MathF.Pow (f, p);
 	public static float Exp (float f) => MathF.Exp (f);
-	public static float Log (float f) => MathF.Log (f);
-	public static float Floor (float f) => MathF.Floor (f);
-	public static float Round (float f) => MathF.Round (f);
-	public static int FloorToInt (float f) => (int)MathF.Floor (f);
 	public static int CeilToInt (float f) => (int)MathF.Ceiling (f);
 	public static int RoundToInt (float f) => (int)MathF.Round (f);
-	public static float Sign (float f) => f >= 0 ? 1 : -1;
 	public static float Clamp (float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
 	public static int Clamp (int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
 	public static float Clamp01 (float v) => v < 0 ? 0 : v > 1 ? 1 : v;
 	public static float Lerp (float a, float b, float t) => a + (b - a) * Clamp01 (t);
-	public static float LerpUnclamped (float a, float b, float t) => a + (b - a) * t;
 	public static float MoveTowards (float a, float b, float d) => MathF.Abs (b - a) <= d ? b : a + MathF.Sign (b - a) * d;
 	public static float Repeat (float t, float length) => Clamp (t - MathF.Floor (t / length) * length, 0, length);
 	public static float DeltaAngle (float a, float b) { float d = Repeat (b - a, 360); return d > 180 ? d - 360 : d; }
 	public static float SmoothStep (float from, float to, float t) { t = Clamp01 (t); t = -2 * t * t * t + 3 * t * t; return to * t + from * (1 - t); }
-	public static float SmoothDamp (float current, float target, ref float velocity, float smoothTime, float maxSpeed = float.PositiveInfinity) => SmoothDamp (current, target, ref velocity, smoothTime, maxSpeed, Time.deltaTime);
 	public static float SmoothDamp (float current, float target, ref float velocity, float smoothTime, float maxSpeed, float deltaTime) {
 		smoothTime = MathF.Max (.0001f, smoothTime);
 		float omega = 2 / smoothTime, x = omega * deltaTime, e = 1 / (1 + x + .48f * x * x + .235f * x * x * x);
@@ -327,7 +253,6 @@ public static class Mathf {
 
 public static class Random {
 	static System.Random random = new System.Random ();
-	public static float value => (float)random.NextDouble ();
 	public static float Range (float min, float max) => min + (max - min) * (float)random.NextDouble ();
 	public static int Range (int min, int max) => max <= min ? min : random.Next (min, max);
 }

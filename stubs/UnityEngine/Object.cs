@@ -11,13 +11,9 @@ public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
 [AttributeUsage (AttributeTargets.Class, AllowMultiple = true)]
 public sealed class RequireComponent : Attribute {
-	public readonly Type m_Type0, m_Type1;
+	public readonly Type m_Type0;
 	public RequireComponent (Type type) { m_Type0 = type; }
-	public RequireComponent (Type type, Type type1) { m_Type0 = type; m_Type1 = type1; }
 }
-[AttributeUsage (AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage (AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute (string header) { } }
-[AttributeUsage (AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute (float min, float max) { } }
 
 public class Object {
 	internal bool destroyed;
@@ -33,16 +29,8 @@ public class Object {
 	public override string ToString () => name + " (" + GetType ().Name + ")";
 
 	public static void Destroy (Object o) { if (o is object && !o.destroyed) Engine.pendingDestroy.Add (o); }
-	public static void Destroy (Object o, float delay) { Destroy (o); }
 	public static T Instantiate<T> (T original) where T : Object => (T)Instantiate ((Object)original, null);
 	public static T Instantiate<T> (T original, Transform parent) where T : Object => (T)Instantiate ((Object)original, parent);
-	public static T Instantiate<T> (T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate (original, position, rotation, null);
-	public static T Instantiate<T> (T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object {
-		T copy = Instantiate (original, parent);
-		Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-		if (t) t.SetPositionAndRotation (position, rotation);
-		return copy;
-	}
 	static Object Instantiate (Object original, Transform parent) {
 		if (original is GameObject g) return GameObject.Clone (g, parent);
 		if (original is Component c) { GameObject copy = GameObject.Clone (c.gameObject, parent); return copy.GetComponents<Component> ()[Array.IndexOf (c.gameObject.GetComponents<Component> (), c)]; }
@@ -56,10 +44,7 @@ public class GameObject : Object {
 	bool active = true;
 	internal bool isAsset;
 	public string tag = "Untagged";
-	public int layer;
-	public GameObject () : this ("New Game Object") { }
 	public GameObject (string name) : this (name, Engine.loadingAsset) { }
-	public GameObject (string name, params Type[] types) : this (name, Engine.loadingAsset) { foreach (Type t in types) AddComponent (t); }
 	GameObject (string name, bool asset) {
 		this.name = name; isAsset = asset;
 		var t = new Transform (); Attach (t);
@@ -67,22 +52,17 @@ public class GameObject : Object {
 	}
 	void Attach (Component c) { c.gameObject = this; components.Add (c); }
 	public Transform transform => (Transform)components[0];
-	public GameObject gameObject => this;
 	public bool activeSelf => active;
 	public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-	public bool CompareTag (string t) => tag == t;
 	public void SetActive (bool value) {
 		if (active == value) return;
-		List<Behaviour> before = value ? null : AllBehaviours ().Where (b => b.isActiveAndEnabled).ToList ();
 		active = value;
 		if (value) foreach (Component c in GetComponentsInChildren<Component> ()) Engine.Activated (c);
-		else foreach (Behaviour b in before) Engine.Send (b, "OnDisable");
 	}
-	IEnumerable<Behaviour> AllBehaviours () => GetComponentsInChildren<Behaviour> (true);
 	public T AddComponent<T> () where T : Component => (T)AddComponent (typeof (T));
 	public Component AddComponent (Type type) {
 		foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent> (true))
-			foreach (Type need in new[] { r.m_Type0, r.m_Type1 }) if (need != null && !GetComponent (need)) AddComponent (need);
+			if (!GetComponent (r.m_Type0)) AddComponent (r.m_Type0);
 		var c = (Component)Activator.CreateInstance (type, true);
 		Attach (c); c.Created ();
 		if (!isAsset && activeInHierarchy) Engine.Activated (c);
@@ -108,9 +88,8 @@ public class GameObject : Object {
 		g.AddComponent<MeshRenderer> ().sharedMaterial = new Material (Shader.Find ("Standard"));
 		switch (type) {
 		case PrimitiveType.Sphere: g.AddComponent<SphereCollider> (); break;
-		case PrimitiveType.Capsule: case PrimitiveType.Cylinder: g.AddComponent<CapsuleCollider> (); break;
+		case PrimitiveType.Cylinder: g.AddComponent<CapsuleCollider> (); break;
 		case PrimitiveType.Cube: g.AddComponent<BoxCollider> (); break;
-		default: g.AddComponent<MeshCollider> ().sharedMesh = g.GetComponent<MeshFilter> ().sharedMesh; break;
 		}
 		return g;
 	}
@@ -132,7 +111,7 @@ public class GameObject : Object {
 		return copy;
 	}
 	static GameObject CloneTree (GameObject source, Dictionary<object, object> map, bool asset) {
-		var copy = new GameObject (source.name + (map.Count == 0 ? "(Clone)" : ""), asset) { active = source.active, tag = source.tag, layer = source.layer };
+		var copy = new GameObject (source.name + (map.Count == 0 ? "(Clone)" : ""), asset) { active = source.active, tag = source.tag };
 		map[source] = copy; map[source.transform] = copy.transform;
 		Transform t = copy.transform;
 		t.localPosition = source.transform.localPosition; t.localRotation = source.transform.localRotation; t.localScale = source.transform.localScale;
@@ -158,12 +137,8 @@ public class GameObject : Object {
 public class Component : Object {
 	public GameObject gameObject { get; internal set; }
 	public Transform transform => gameObject.transform;
-	public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 	public bool CompareTag (string t) => gameObject.tag == t;
 	public T GetComponent<T> () => gameObject.GetComponent<T> ();
-	public Component GetComponent (Type type) => gameObject.GetComponent (type);
-	public T[] GetComponents<T> () => gameObject.GetComponents<T> ();
-	public T GetComponentInChildren<T> (bool includeInactive = false) => gameObject.GetComponentInChildren<T> (includeInactive);
 	public T[] GetComponentsInChildren<T> (bool includeInactive = false) => gameObject.GetComponentsInChildren<T> (includeInactive);
 	public T GetComponentInParent<T> () => gameObject.GetComponentInParent<T> ();
 	internal virtual void Created () { }
@@ -172,19 +147,15 @@ public class Component : Object {
 }
 
 public class Behaviour : Component {
-	bool on = true;
-	public bool enabled {
-		get => on;
-		set { if (on == value) return; on = value; if (gameObject.activeInHierarchy && !gameObject.isAsset) Engine.Send (this, value ? "OnEnable" : "OnDisable"); }
-	}
-	public bool isActiveAndEnabled => on && gameObject.activeInHierarchy && !destroyed;
+	public bool enabled { get; set; } = true;
+	public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy && !destroyed;
 }
 
 public class MonoBehaviour : Behaviour {
 	internal bool awoken, started;
 }
 
-public class Transform : Component, IEnumerable<Transform> {
+public class Transform : Component {
 	internal readonly List<Transform> children = new List<Transform> ();
 	Transform parentTransform;
 	Vector3 localPos, scale = Vector3.one;
@@ -205,11 +176,10 @@ public class Transform : Component, IEnumerable<Transform> {
 		get => parentTransform ? parentTransform.rotation * localRot : localRot;
 		set => localRotation = parentTransform ? Quaternion.Inverse (parentTransform.rotation) * value : value;
 	}
-	public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler (value); }
 	public Vector3 lossyScale => parentTransform ? Vector3.Scale (parentTransform.lossyScale, scale) : scale;
 	public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation (value); }
-	public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation (Vector3.up, value); }
-	public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation (Vector3.right, value); }
+	public Vector3 up => rotation * Vector3.up;
+	public Vector3 right => rotation * Vector3.right;
 	public void SetPositionAndRotation (Vector3 p, Quaternion r) { rotation = r; position = p; }
 	public void SetParent (Transform p) => SetParent (p, true);
 	public void SetParent (Transform p, bool worldPositionStays) {
@@ -235,13 +205,9 @@ public class Transform : Component, IEnumerable<Transform> {
 	public bool IsChildOf (Transform p) { for (Transform t = this; t; t = t.parentTransform) if (t == p) return true; return false; }
 	public Vector3 TransformPoint (Vector3 p) => localToWorldMatrix.MultiplyPoint3x4 (p);
 	public Vector3 InverseTransformPoint (Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4 (p);
-	public Vector3 TransformDirection (Vector3 d) => rotation * d;
 	public Vector3 InverseTransformDirection (Vector3 d) => Quaternion.Inverse (rotation) * d;
 	public Vector3 InverseTransformVector (Vector3 v) => worldToLocalMatrix.MultiplyVector (v);
-	public void LookAt (Transform target) => LookAt (target.position, Vector3.up);
 	public void LookAt (Vector3 target) => LookAt (target, Vector3.up);
 	public void LookAt (Vector3 target, Vector3 worldUp) { Vector3 d = target - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation (d, worldUp); }
-	public IEnumerator<Transform> GetEnumerator () => children.ToList ().GetEnumerator ();
-	System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator () => GetEnumerator ();
 }
 }

@@ -18,7 +18,7 @@ public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Max
 
 public class PhysicsMaterial : Object {
 	public float dynamicFriction = .6f, staticFriction = .6f, bounciness;
-	public PhysicsMaterialCombine frictionCombine, bounceCombine;
+	public PhysicsMaterialCombine frictionCombine;
 	public PhysicsMaterial (string name) { this.name = name; }
 }
 
@@ -27,15 +27,11 @@ public struct RaycastHit {
 	public float distance;
 	public Collider collider;
 	public Transform transform => collider ? collider.transform : null;
-	public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
 }
 
 public class Collision {
 	public Vector3 relativeVelocity;
 	public Collider collider;
-	public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-	public GameObject gameObject => collider ? collider.gameObject : null;
-	public Transform transform => collider ? collider.transform : null;
 }
 
 public class ControllerColliderHit {
@@ -44,20 +40,12 @@ public class ControllerColliderHit {
 	public Vector3 point, normal, moveDirection;
 	public float moveLength;
 	public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-	public GameObject gameObject => collider ? collider.gameObject : null;
-	public Transform transform => collider ? collider.transform : null;
 }
 
 public class Collider : Component {
 	public bool enabled { get; set; } = true;
-	public bool isTrigger { get; set; }
 	public PhysicsMaterial material { get; set; }
 	public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody> ();
-	public virtual Bounds bounds { get {
-		Physics.Refresh ();
-		if (shape == null || shape.parts.Length == 0) return new Bounds (transform.position, Vector3.zero);
-		return new Bounds ((Vector3)((shape.lo + shape.hi) * .5), (Vector3)(shape.hi - shape.lo));
-	} }
 	internal Physics.Shape shape;
 	internal override void Created () => Physics.Add (this);
 	internal override void Copied (Component from) { shape = null; Physics.Add (this); }
@@ -94,8 +82,6 @@ public class CharacterController : Collider {
 	public float slopeLimit { get; set; } = 45;
 	public float minMoveDistance { get; set; } = .001f;
 	public bool isGrounded { get; internal set; }
-	public CollisionFlags collisionFlags { get; internal set; }
-	public Vector3 velocity { get; internal set; }
 	public CollisionFlags Move (Vector3 motion) => Physics.Move (this, motion);
 }
 public class Rigidbody : Component {
@@ -103,15 +89,11 @@ public class Rigidbody : Component {
 	public bool useGravity { get; set; } = true;
 	public float mass { get; set; } = 1;
 	public float linearDamping { get; set; }
-	public float drag { get => linearDamping; set => linearDamping = value; }
 	public float angularDamping { get; set; } = .05f;
 	public RigidbodyInterpolation interpolation { get; set; }
 	public CollisionDetectionMode collisionDetectionMode { get; set; }
 	public Vector3 linearVelocity { get; set; }
-	public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-	public Vector3 angularVelocity { get; set; }
 	public Vector3 position { get => transform.position; set => transform.position = value; }
-	public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 	// Taken at the next simulation step: a kinematic body gets the velocity that carries it there.
 	public void MovePosition (Vector3 p) { target = p; }
 	public void AddForce (Vector3 force, ForceMode mode = ForceMode.Force) {
@@ -132,34 +114,34 @@ public static class Physics {
 	public static int defaultSolverIterations = 6, defaultSolverVelocityIterations = 1;
 	// Every query reads the current transforms (Refresh), so there is nothing to sync.
 	public static void SyncTransforms () { }
-	public static bool Raycast (Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First (origin, origin, 0, direction, maxDistance, layerMask, q, out hit);
-	public static bool SphereCast (Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First (origin, origin, radius, direction, maxDistance, layerMask, q, out hit);
-	public static RaycastHit[] SphereCastAll (Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => All (origin, origin, radius, direction, maxDistance, layerMask, q);
-	public static RaycastHit[] CapsuleCastAll (Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => All (point1, point2, radius, direction, maxDistance, layerMask, q);
+	public static bool Raycast (Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First (origin, origin, 0, direction, maxDistance, out hit);
+	public static bool SphereCast (Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First (origin, origin, radius, direction, maxDistance, out hit);
+	public static RaycastHit[] SphereCastAll (Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => All (origin, origin, radius, direction, maxDistance);
+	public static RaycastHit[] CapsuleCastAll (Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => All (point1, point2, radius, direction, maxDistance);
 	public static Collider[] OverlapCapsule (Vector3 point0, Vector3 point1, float radius, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
 		Refresh ();
 		V a = point0, b = point1, lo = V.Min (a, b) - V.All (radius), hi = V.Max (a, b) + V.All (radius);
 		var list = new List<Collider> ();
 		foreach (Collider c in colliders)
-			if (Overlaps (c.shape, lo, hi) && Usable (c, layerMask, q))
+			if (Overlaps (c.shape, lo, hi) && Usable (c))
 				foreach (Part p in Near (c.shape, lo, hi)) if (Dist (p, a, b, out _, out _) < radius + p.r) { list.Add (c); break; }
 		return list.ToArray ();
 	}
 
 	// Unity's single casts skip colliders that the shape already overlaps at its start.
-	static bool First (V p, V q, float r, Vector3 direction, float max, int mask, QueryTriggerInteraction qt, out RaycastHit hit) {
+	static bool First (V p, V q, float r, Vector3 direction, float max, out RaycastHit hit) {
 		hit = default; V dir = ((V)direction).Unit; double best = double.MaxValue;
 		if (Dot (dir, dir) == 0 || !(max >= 0)) return false;
-		foreach (Found f in Cast (p, q, r, dir, max, mask, qt))
+		foreach (Found f in Cast (p, q, r, dir, max))
 			if (f.t > 0 && f.t < best) { best = f.t; hit = Hit (f); }
 		return best < double.MaxValue;
 	}
 	// The *All casts report a start overlap at distance 0, with the normal against the sweep and point zero.
-	static RaycastHit[] All (V p, V q, float r, Vector3 direction, float max, int mask, QueryTriggerInteraction qt) {
+	static RaycastHit[] All (V p, V q, float r, Vector3 direction, float max) {
 		V dir = ((V)direction).Unit;
 		if (Dot (dir, dir) == 0 || !(max >= 0)) return new RaycastHit[0];
 		var list = new List<RaycastHit> ();
-		foreach (Found f in Cast (p, q, r, dir, max, mask, qt))
+		foreach (Found f in Cast (p, q, r, dir, max))
 			list.Add (f.t > 0 ? Hit (f) : new RaycastHit { normal = (Vector3)(-dir), collider = f.s.c });
 		return list.ToArray ();
 	}
@@ -294,8 +276,7 @@ public static class Physics {
 		if (n.leaf == null) { Gather (n.l, lo, hi); Gather (n.r, lo, hi); return; }
 		foreach (Part p in n.leaf) if (Overlaps (p.lo, p.hi, lo, hi)) near.Add (p);
 	}
-	static bool Usable (Collider c, int mask, QueryTriggerInteraction q) => c.enabled && !c.destroyed && c.shape != null && !c.gameObject.isAsset
-		&& (mask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore) && c.gameObject.activeInHierarchy;
+	static bool Usable (Collider c) => c.enabled && !c.destroyed && c.shape != null && !c.gameObject.isAsset && c.gameObject.activeInHierarchy;
 	static bool Owned (Collider c, Transform own) => own is object && (c.transform == own || c.transform.IsChildOf (own));
 
 	// ---- Distances (closest points pa on the segment p–q, pb on the piece's core) ----
@@ -367,12 +348,12 @@ public static class Physics {
 	static readonly List<Found> found = new List<Found> ();
 	// Each usable collider's first contact; with leave, pieces touched at the start that the motion leaves are
 	// passed over (the controller's slide).
-	static List<Found> Cast (V p, V q, double r, V dir, double len, int mask, QueryTriggerInteraction qt, Transform own = null, bool leave = false) {
+	static List<Found> Cast (V p, V q, double r, V dir, double len, Transform own = null, bool leave = false) {
 		Refresh (); found.Clear ();
 		double reach = Math.Min (len, 1e5);
 		V lo = V.Min (V.Min (p, q), V.Min (p, q) + dir * reach) - V.All (r), hi = V.Max (V.Max (p, q), V.Max (p, q) + dir * reach) + V.All (r);
 		foreach (Collider c in colliders) {
-			if (!Overlaps (c.shape, lo, hi) || !Usable (c, mask, qt) || Owned (c, own)) continue;
+			if (!Overlaps (c.shape, lo, hi) || !Usable (c) || Owned (c, own)) continue;
 			var best = new Found { t = double.MaxValue };
 			foreach (Part part in Near (c.shape, lo, hi))
 				if (Toi (part, p, q, r, dir, len, out double t, out V n, out V at, out double gap) && t < best.t && !(leave && t == 0 && Dot (n, dir) >= 0))
@@ -388,8 +369,8 @@ public static class Physics {
 	// any rise, then the horizontal part, then down by the step and any fall.
 	internal static CollisionFlags Move (CharacterController k, Vector3 motion) {
 		if (!k || !k.enabled || !k.gameObject.activeInHierarchy) return CollisionFlags.None;
-		Transform own = k.transform; V start = own.position, pos = start, m = motion;
-		if (m.Length < k.minMoveDistance) { k.velocity = Vector3.zero; return k.collisionFlags = CollisionFlags.None; }
+		Transform own = k.transform; V pos = own.position, m = motion;
+		if (m.Length < k.minMoveDistance) return CollisionFlags.None;
 		Upright (k, out V low, out V high, out double r);
 		double skin = Math.Max (0, k.skinWidth), limit = Math.Cos (k.slopeLimit * Math.PI / 180);
 		var flags = CollisionFlags.None; hits.Clear ();
@@ -402,8 +383,7 @@ public static class Physics {
 		Slide (k, ref pos, flat, 1, low, high, r + skin, limit, true, ref flags);
 		Slide (k, ref pos, new V (0, -(rose + Math.Max (-m.y, 0)), 0), 2, low, high, r + skin, limit, true, ref flags);
 		own.position = (Vector3)pos;
-		k.velocity = Time.deltaTime > 0 ? (Vector3)((pos - start) / Time.deltaTime) : Vector3.zero;
-		k.collisionFlags = flags; k.isGrounded = (flags & CollisionFlags.Below) != 0;
+		k.isGrounded = (flags & CollisionFlags.Below) != 0;
 		foreach (ControllerColliderHit h in hits.ToArray ()) Engine.SendToObject (k.gameObject, "OnControllerColliderHit", h);
 		return flags;
 	}
@@ -413,7 +393,7 @@ public static class Physics {
 		for (int i = 0; i < 5; i++) {
 			double len = move.Length; if (len < 1e-7) return;
 			V dir = move / len; var best = new Found { t = double.MaxValue };
-			foreach (Found f in Cast (pos + low, pos + high, r, dir, len, ~0, QueryTriggerInteraction.Ignore, k.transform, true)) if (f.t < best.t) best = f;
+			foreach (Found f in Cast (pos + low, pos + high, r, dir, len, k.transform, true)) if (f.t < best.t) best = f;
 			if (best.s == null) { pos += move; return; }
 			double go = Math.Max (0, best.t - 2e-4); pos += dir * go; move -= dir * go;
 			V n = best.n;
@@ -430,7 +410,7 @@ public static class Physics {
 		for (int i = 0; i < 4; i++) {
 			V a = pos + low, b = pos + high, lo = V.Min (a, b) - V.All (r), hi = V.Max (a, b) + V.All (r), push = new V ();
 			foreach (Collider c in colliders) {
-				if (!Overlaps (c.shape, lo, hi) || !Usable (c, ~0, QueryTriggerInteraction.Ignore) || Owned (c, own)) continue;
+				if (!Overlaps (c.shape, lo, hi) || !Usable (c) || Owned (c, own)) continue;
 				foreach (Part p in Near (c.shape, lo, hi)) {
 					double d = Dist (p, a, b, out V pa, out V pb), need = r + p.r - d;
 					if (need <= 1e-4 || d < 1e-9) continue;
@@ -465,12 +445,12 @@ public static class Physics {
 			if (live[i].isKinematic) continue;
 			double reach = (vel[i].Length + fastest) * dt + .02;
 			foreach (Collider c in colliders) {
-				if (c.shape?.body != live[i] || c is CharacterController || !Usable (c, ~0, QueryTriggerInteraction.Ignore)) continue;
+				if (c.shape?.body != live[i] || c is CharacterController || !Usable (c)) continue;
 				foreach (Part pa in c.shape.parts) {
 					V lo = pa.lo - V.All (reach), hi = pa.hi + V.All (reach);
 					foreach (Collider o in colliders) {
 						Shape s = o.shape;
-						if (!Overlaps (s, lo, hi) || o is CharacterController || s.body == live[i] || !Usable (o, ~0, QueryTriggerInteraction.Ignore)) continue;
+						if (!Overlaps (s, lo, hi) || o is CharacterController || s.body == live[i] || !Usable (o)) continue;
 						int j = s.body ? s.body.slot : -1;
 						if (j >= 0 && !live[j].isKinematic && j < i) continue;
 						V vb = j >= 0 ? vel[j] : new V ();
@@ -483,7 +463,7 @@ public static class Physics {
 			}
 		}
 		// Sequential impulses: no approach beyond the gap, no pull, Coulomb friction.
-		for (int it = 0; it < 24; it++)
+		for (int it = 0; it < defaultSolverVelocityIterations; it++)
 			foreach (Contact k in contacts) {
 				double vn = Dot (Relative (vel, k), k.n), pn = Math.Max (0, k.pn + (Math.Min (0, k.depth) / dt - vn) / (k.ia + k.ib));
 				Apply (vel, k, k.n * (pn - k.pn)); k.pn = pn;
@@ -493,7 +473,7 @@ public static class Physics {
 			}
 		// Left-over penetration is projected out (8 mm of it per step), shared by inverse mass.
 		var push = new V[live.Count];
-		for (int it = 0; it < 6; it++)
+		for (int it = 0; it < defaultSolverIterations; it++)
 			foreach (Contact k in contacts) {
 				double over = k.depth - Dot (Relative (push, k), k.n) - .002;
 				if (over > 0) Apply (push, k, k.n * (Math.Min (over, .008) / (k.ia + k.ib)));

@@ -1,5 +1,6 @@
-// Stand-in of Unity's rendering side. Nothing is drawn: Material, Shader, Renderers, Mesh holders, LineRenderer,
-// ParticleSystem, Light, RenderSettings and QualitySettings keep their values. Shader.Find reads the
+// Stand-in of Unity's rendering side. Nothing is drawn: Material, Renderers, Mesh holders, Light, RenderSettings
+// and QualitySettings keep their values; LineRenderer points, particles, property blocks and global shader
+// colours take theirs and drop them, as nothing reads them back. Shader.Find reads the
 // `Shader "Name"` files copied beside the program (Shaders/); Camera does real perspective maths.
 using System;
 using System.Collections.Generic;
@@ -20,7 +21,6 @@ using UnityEngine.Rendering;
 public class Shader : Object {
 	static Dictionary<string, Shader> shaders;
 	internal HashSet<string> properties = new HashSet<string> ();
-	static readonly Dictionary<string, object> globals = new Dictionary<string, object> ();
 	public bool isSupported => true;
 	public static Shader Find (string name) {
 		if (shaders == null) {
@@ -40,62 +40,38 @@ public class Shader : Object {
 		}
 		return shaders.TryGetValue (name, out Shader found) ? found : null;
 	}
-	public static void SetGlobalColor (string name, Color c) => globals[name] = c;
+	public static void SetGlobalColor (string name, Color c) { }
 }
 
 public class Material : Object {
 	readonly Dictionary<string, object> values = new Dictionary<string, object> ();
 	public Shader shader { get; set; }
 	public Material (Shader shader) { this.shader = shader ?? throw new ArgumentNullException (nameof (shader)); name = shader.name; }
-	public Material (Material source) { shader = source.shader; name = source.name; foreach (var p in source.values) values[p.Key] = p.Value; }
 	public Color color { get => GetColor ("_Color"); set => SetColor ("_Color", value); }
-	public Texture mainTexture { get => GetTexture ("_MainTex"); set => SetTexture ("_MainTex", value); }
+	public Texture mainTexture { set => SetTexture ("_MainTex", value); }
 	public bool HasProperty (string name) => shader.properties.Contains (name);
 	public void SetColor (string name, Color c) => values[name] = c;
 	public void SetFloat (string name, float f) => values[name] = f;
-	public void SetInt (string name, int i) => values[name] = (float)i;
-	public void SetVector (string name, Vector4 v) => values[name] = v;
 	public void SetTexture (string name, Texture t) => values[name] = t;
 	public Color GetColor (string name) => values.TryGetValue (name, out object v) && v is Color c ? c : Color.white;
-	public Texture GetTexture (string name) => values.TryGetValue (name, out object v) ? v as Texture : null;
 }
 
 public class MaterialPropertyBlock {
-	internal readonly Dictionary<string, object> values = new Dictionary<string, object> ();
-	public void SetColor (string name, Color c) => values[name] = c;
-	public void SetFloat (string name, float f) => values[name] = f;
-	public void SetVector (string name, Vector4 v) => values[name] = v;
-	public void Clear () => values.Clear ();
+	public void SetColor (string name, Color c) { }
+	public void SetFloat (string name, float f) { }
 }
 
 public class MeshFilter : Component {
 	public Mesh sharedMesh { get; set; }
-	public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Renderer : Component {
 	Material[] materials = new Material[0];
-	MaterialPropertyBlock block;
-	Material instance;
-	public bool enabled { get; set; } = true;
 	public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 	public bool receiveShadows { get; set; } = true;
 	public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = new[] { value }; }
 	public Material[] sharedMaterials { get => (Material[])materials.Clone (); set => materials = (Material[])value.Clone (); }
-	// The first read of material gives this renderer its own copy, as Unity does.
-	public Material material { get { if (materials.Length > 0 && materials[0] && materials[0] != instance) materials[0] = instance = new Material (materials[0]) { name = materials[0].name + " (Instance)" }; return sharedMaterial; } set => sharedMaterial = value; }
-	internal override void Copied (Component from) { materials = (Material[])materials.Clone (); instance = null; }
-	public void SetPropertyBlock (MaterialPropertyBlock b) { block = new MaterialPropertyBlock (); foreach (var p in b.values) block.values[p.Key] = p.Value; }
-	public virtual Bounds bounds {
-		get {
-			Mesh m = GetComponent<MeshFilter> ()?.sharedMesh;
-			if (!m) return new Bounds (transform.position, Vector3.zero);
-			Bounds local = m.bounds; Matrix4x4 w = transform.localToWorldMatrix;
-			var b = new Bounds (w.MultiplyPoint3x4 (local.center), Vector3.zero);
-			for (int i = 0; i < 8; i++) b.Encapsulate (w.MultiplyPoint3x4 (local.center + Vector3.Scale (local.extents, new Vector3 ((i & 1) * 2 - 1, (i & 2) - 1, (i >> 1 & 2) - 1))));
-			return b;
-		}
-	}
+	public void SetPropertyBlock (MaterialPropertyBlock b) { }
 }
 public class MeshRenderer : Renderer { }
 public class SkinnedMeshRenderer : Renderer {
@@ -104,15 +80,14 @@ public class SkinnedMeshRenderer : Renderer {
 	public bool updateWhenOffscreen { get; set; }
 }
 public class LineRenderer : Renderer {
-	Vector3[] points = new Vector3[0];
-	public int positionCount { get => points.Length; set => Array.Resize (ref points, value); }
+	public int positionCount { set { } }
 	public float widthMultiplier { get; set; } = 1;
 	public bool useWorldSpace { get; set; } = true;
 	public bool loop { get; set; }
 	public Color startColor { get; set; } = Color.white;
 	public Color endColor { get; set; } = Color.white;
-	public void SetPosition (int i, Vector3 p) => points[i] = p;
-	public void SetPositions (Vector3[] p) { for (int i = 0; i < Math.Min (p.Length, points.Length); i++) points[i] = p[i]; }
+	public void SetPosition (int i, Vector3 p) { }
+	public void SetPositions (Vector3[] p) { }
 }
 public class ParticleSystemRenderer : Renderer { }
 
@@ -122,72 +97,39 @@ public enum ParticleSystemSimulationSpace { Local, World, Custom }
 [RequireComponent (typeof (ParticleSystemRenderer))]
 public class ParticleSystem : Component {
 	public struct MinMaxCurve {
-		public float constantMin, constantMax;
-		public MinMaxCurve (float constant) { constantMin = constantMax = constant; }
-		public MinMaxCurve (float min, float max) { constantMin = min; constantMax = max; }
-		public float constant { get => constantMax; set => constantMin = constantMax = value; }
-		public static implicit operator MinMaxCurve (float constant) => new MinMaxCurve (constant);
+		public MinMaxCurve (float min, float max) { }
+		public static implicit operator MinMaxCurve (float constant) => new MinMaxCurve ();
 	}
 	public struct MinMaxGradient {
-		public Color colorMin, colorMax;
-		public MinMaxGradient (Color c) { colorMin = colorMax = c; }
-		public MinMaxGradient (Color min, Color max) { colorMin = min; colorMax = max; }
-		public Color color { get => colorMax; set => colorMin = colorMax = value; }
-		public static implicit operator MinMaxGradient (Color c) => new MinMaxGradient (c);
-	}
-	internal sealed class Settings {
-		public MinMaxCurve startLifetime = 5, startSpeed = 5, startSize = 1, rateOverTime = 10;
-		public MinMaxGradient startColor = Color.white;
-		public int maxParticles = 1000;
-		public ParticleSystemSimulationSpace simulationSpace;
-		public bool loop = true, playOnAwake = true, noise, emission = true;
-		public float duration = 5, noiseStrength = 1, noiseFrequency = .5f, radius = 1;
-		public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-		public Vector3 scale = Vector3.one;
-		public Settings Copy () => (Settings)MemberwiseClone ();
+		public static implicit operator MinMaxGradient (Color c) => new MinMaxGradient ();
 	}
 	public struct MainModule {
-		readonly Settings s; internal MainModule (Settings s) { this.s = s; }
-		public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
-		public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-		public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-		public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
-		public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
-		public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-		public bool loop { get => s.loop; set => s.loop = value; }
-		public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-		public float duration { get => s.duration; set => s.duration = value; }
+		public MinMaxCurve startLifetime { set { } }
+		public MinMaxCurve startSpeed { set { } }
+		public MinMaxCurve startSize { set { } }
+		public MinMaxGradient startColor { set { } }
+		public int maxParticles { set { } }
+		public ParticleSystemSimulationSpace simulationSpace { set { } }
 	}
 	public struct EmissionModule {
-		readonly Settings s; internal EmissionModule (Settings s) { this.s = s; }
-		public bool enabled { get => s.emission; set => s.emission = value; }
-		public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
+		public MinMaxCurve rateOverTime { set { } }
 	}
 	public struct ShapeModule {
-		readonly Settings s; internal ShapeModule (Settings s) { this.s = s; }
-		public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
-		public float radius { get => s.radius; set => s.radius = value; }
-		public Vector3 scale { get => s.scale; set => s.scale = value; }
+		public ParticleSystemShapeType shapeType { set { } }
+		public float radius { set { } }
+		public Vector3 scale { set { } }
 	}
 	public struct NoiseModule {
-		readonly Settings s; internal NoiseModule (Settings s) { this.s = s; }
-		public bool enabled { get => s.noise; set => s.noise = value; }
-		public MinMaxCurve strength { get => s.noiseStrength; set => s.noiseStrength = value.constant; }
-		public MinMaxCurve frequency { get => s.noiseFrequency; set => s.noiseFrequency = value.constant; }
+		public bool enabled { set { } }
+		public MinMaxCurve strength { set { } }
+		public MinMaxCurve frequency { set { } }
 	}
-	Settings settings = new Settings ();
-	bool playing = true;
-	public MainModule main => new MainModule (settings);
-	public EmissionModule emission => new EmissionModule (settings);
-	public ShapeModule shape => new ShapeModule (settings);
-	public NoiseModule noise => new NoiseModule (settings);
-	public int particleCount { get; private set; }
-	public bool isPlaying => playing;
-	public void Play () => playing = true;
-	public void Stop () => playing = false;
-	public void Clear () => particleCount = 0;
-	public void Emit (int count) => particleCount = Math.Min (settings.maxParticles, particleCount + count);
-	internal override void Copied (Component from) { settings = ((ParticleSystem)from).settings.Copy (); }
+	public MainModule main => new MainModule ();
+	public EmissionModule emission => new EmissionModule ();
+	public ShapeModule shape => new ShapeModule ();
+	public NoiseModule noise => new NoiseModule ();
+	public void Play () { }
+	public void Emit (int count) { }
 }
 
 public enum LightType { Spot, Directional, Point }
@@ -196,7 +138,6 @@ public class Light : Behaviour {
 	public LightType type { get; set; } = LightType.Point;
 	public Color color { get; set; } = Color.white;
 	public float intensity { get; set; } = 1;
-	public float range { get; set; } = 10;
 	public LightShadows shadows { get; set; }
 }
 

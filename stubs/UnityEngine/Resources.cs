@@ -17,21 +17,15 @@ public class TextAsset : Object {
 public class AudioClip : Object {
 	public float length { get; internal set; }
 }
-public class Texture : Object {
-	public int width { get; internal set; }
-	public int height { get; internal set; }
-}
+public class Texture : Object { }
 public class Texture2D : Texture {
-	public Texture2D (int width, int height) { this.width = width; this.height = height; }
-	public static Texture2D whiteTexture { get; } = new Texture2D (4, 4);
+	public static Texture2D whiteTexture { get; } = new Texture2D ();
 }
 public class Font : Object { }
 
 public class Mesh : Object {
 	Vector3[] verts = new Vector3[0]; int[] tris = new int[0];
-	public Vector3[] normals { get; set; } = new Vector3[0];
-	public Vector2[] uv { get; set; } = new Vector2[0];
-	public Color[] colors { get; set; } = new Color[0];
+	public Vector2[] uv { set { } }
 	public UnityEngine.Rendering.IndexFormat indexFormat { get; set; }
 	public Bounds bounds { get; set; }
 	public Vector3[] vertices { get => (Vector3[])verts.Clone (); set { verts = (Vector3[])value.Clone (); RecalculateBounds (); } }
@@ -41,18 +35,14 @@ public class Mesh : Object {
 	internal int version;
 	public int vertexCount => verts.Length;
 	public void SetVertices (List<Vector3> v) => vertices = v.ToArray ();
-	public void SetUVs (int channel, List<Vector2> v) => uv = v.ToArray ();
-	public void SetColors (List<Color> c) => colors = c.ToArray ();
+	public void SetUVs (int channel, List<Vector2> v) { }
+	public void SetColors (List<Color> c) { }
 	public void SetTriangles (List<int> t, int submesh) => triangles = t.ToArray ();
 	public void RecalculateBounds () {
 		if (verts.Length == 0) { bounds = new Bounds (); return; }
 		var b = new Bounds (verts[0], Vector3.zero); foreach (Vector3 p in verts) b.Encapsulate (p); bounds = b; version++;
 	}
-	public void RecalculateNormals () {
-		var n = new Vector3[verts.Length];
-		for (int i = 0; i + 2 < tris.Length; i += 3) { Vector3 f = Vector3.Cross (verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]); n[tris[i]] += f; n[tris[i + 1]] += f; n[tris[i + 2]] += f; }
-		normals = n.Select (v => v.normalized).ToArray ();
-	}
+	public void RecalculateNormals () { }
 	internal static Mesh Primitive (PrimitiveType type) {
 		var v = new List<Vector3> (); var t = new List<int> ();
 		void Quad (Vector3 a, Vector3 b, Vector3 c, Vector3 d) { int i = v.Count; v.AddRange (new[] { a, b, c, d }); t.AddRange (new[] { i, i + 1, i + 2, i, i + 2, i + 3 }); }
@@ -64,15 +54,12 @@ public class Mesh : Object {
 				Quad (c - r - u, c - r + u, c + r + u, c + r - u);
 			}
 			break;
-		case PrimitiveType.Plane: Quad (new Vector3 (-5, 0, -5), new Vector3 (-5, 0, 5), new Vector3 (5, 0, 5), new Vector3 (5, 0, -5)); break;
-		case PrimitiveType.Quad: Quad (new Vector3 (-.5f, -.5f, 0), new Vector3 (-.5f, .5f, 0), new Vector3 (.5f, .5f, 0), new Vector3 (.5f, -.5f, 0)); break;
 		default:
-			// Sphere (radius .5), cylinder (radius .5, height 2) and capsule (radius .5, height 2) as rings of 16.
+			// Sphere (radius .5) and cylinder (radius .5, height 2) as rings of 16.
 			const int seg = 16, rings = 8;
 			for (int r = 0; r <= rings; r++) {
 				float a = Mathf.PI * r / rings, y = -Mathf.Cos (a) * .5f, rad = Mathf.Sin (a) * .5f;
 				if (type == PrimitiveType.Cylinder) { y = r < rings / 2 ? -1 : r > rings / 2 ? 1 : 0; rad = r == 0 || r == rings ? 0 : .5f; }
-				else if (type == PrimitiveType.Capsule) y += r < rings / 2 ? -.5f : r > rings / 2 ? .5f : 0;
 				for (int s = 0; s < seg; s++) v.Add (new Vector3 (Mathf.Cos (2 * Mathf.PI * s / seg) * rad, y, Mathf.Sin (2 * Mathf.PI * s / seg) * rad));
 			}
 			for (int r = 0; r < rings; r++) for (int s = 0; s < seg; s++) {
@@ -81,8 +68,7 @@ public class Mesh : Object {
 			}
 			break;
 		}
-		var m = new Mesh { name = type.ToString (), vertices = v.ToArray (), triangles = t.ToArray () };
-		m.RecalculateNormals (); return m;
+		return new Mesh { name = type.ToString (), vertices = v.ToArray (), triangles = t.ToArray () };
 	}
 	internal static Mesh FromObj (string text) {
 		var v = new List<Vector3> (); var t = new List<int> ();
@@ -95,7 +81,7 @@ public class Mesh : Object {
 				for (int i = 1; i + 1 < f.Length; i++) t.AddRange (new[] { f[0], f[i + 1], f[i] });
 			}
 		}
-		var m = new Mesh { vertices = v.ToArray (), triangles = t.ToArray () }; m.RecalculateNormals (); return m;
+		return new Mesh { vertices = v.ToArray (), triangles = t.ToArray () };
 		static float F (string s) => float.Parse (s, CultureInfo.InvariantCulture);
 	}
 }
@@ -109,10 +95,10 @@ public static class Resources {
 		string file = Path.Combine (Root, path);
 		string Find (params string[] extensions) => extensions.Select (e => file + e).FirstOrDefault (File.Exists);
 		string f;
-		if (type == typeof (TextAsset) && (f = Find (".json", ".txt")) != null) o = new TextAsset (File.ReadAllText (f));
+		if (type == typeof (TextAsset) && (f = Find (".json")) != null) o = new TextAsset (File.ReadAllText (f));
 		else if (type == typeof (AudioClip) && (f = Find (".wav")) != null) o = Wav (f);
-		else if ((type == typeof (Texture2D) || type == typeof (Texture)) && (f = Find (".png")) != null) o = Png (f);
-		else if (type == typeof (Font) && (f = Find (".ttf", ".otf")) != null) o = new Font ();
+		else if (type == typeof (Texture2D) && (f = Find (".png")) != null) o = new Texture2D ();
+		else if (type == typeof (Font) && (f = Find (".ttf")) != null) o = new Font ();
 		else if (type == typeof (Mesh) && (f = Find (".obj")) != null) o = Mesh.FromObj (File.ReadAllText (f));
 		else if (type == typeof (GameObject) && (f = Find (".prefab.json")) != null) o = Prefab (JsonNode.Parse (File.ReadAllText (f)));
 		if (o is null) return null;
@@ -130,12 +116,7 @@ public static class Resources {
 		}
 		return new AudioClip { length = (float)data / (channels * bits / 8) / rate };
 	}
-	static Texture2D Png (string file) {
-		byte[] b = File.ReadAllBytes (file);
-		int Int (int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
-		return b.Length >= 24 ? new Texture2D (Int (16), Int (20)) : new Texture2D (1, 1);
-	}
-	// The placeholder prefab: {name, position, rotation, scale, primitive?, mesh?, materials?, children?}.
+	// The placeholder prefab: {name, position, scale, primitive?, materials?, children?}.
 	static GameObject Prefab (JsonNode node) {
 		Engine.loadingAsset = true;
 		try { return Node (node, null); } finally { Engine.loadingAsset = false; }
@@ -144,10 +125,10 @@ public static class Resources {
 		Vector3 V (string key, Vector3 fallback) { var a = node[key]?.AsArray (); return a == null ? fallback : new Vector3 ((float)a[0], (float)a[1], (float)a[2]); }
 		var g = new GameObject ((string)node["name"] ?? "Node");
 		g.transform.SetParent (parent, false);
-		g.transform.localPosition = V ("position", Vector3.zero); g.transform.localRotation = Quaternion.Euler (V ("rotation", Vector3.zero)); g.transform.localScale = V ("scale", Vector3.one);
-		string primitive = (string)node["primitive"], mesh = (string)node["mesh"];
-		if (primitive != null || mesh != null) {
-			g.AddComponent<MeshFilter> ().sharedMesh = primitive != null ? Mesh.Primitive (Enum.Parse<PrimitiveType> (primitive)) : Load<Mesh> (mesh);
+		g.transform.localPosition = V ("position", Vector3.zero); g.transform.localScale = V ("scale", Vector3.one);
+		string primitive = (string)node["primitive"];
+		if (primitive != null) {
+			g.AddComponent<MeshFilter> ().sharedMesh = Mesh.Primitive (Enum.Parse<PrimitiveType> (primitive));
 			var materials = node["materials"]?.AsArray ().Select (m => new Material (Shader.Find ("Standard")) { name = (string)m }).ToArray () ?? new[] { new Material (Shader.Find ("Standard")) };
 			g.AddComponent<MeshRenderer> ().sharedMaterials = materials;
 		}
@@ -170,10 +151,8 @@ public static class PlayerPrefs {
 	public static bool HasKey (string key) => Values.ContainsKey (key);
 	public static void SetString (string key, string value) => Set (key, value);
 	public static void SetInt (string key, int value) => Set (key, value);
-	public static void SetFloat (string key, float value) => Set (key, value);
 	public static string GetString (string key, string fallback = "") => Values.TryGetValue (key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString () : fallback;
 	public static int GetInt (string key, int fallback = 0) => Values.TryGetValue (key, out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32 (out int v) ? v : fallback;
-	public static float GetFloat (string key, float fallback = 0) => Values.TryGetValue (key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetSingle () : fallback;
 	public static void DeleteKey (string key) => Values.Remove (key);
 	public static void Save () { Directory.CreateDirectory (Path.GetDirectoryName (File)); System.IO.File.WriteAllText (File, JsonSerializer.Serialize (Values)); }
 	/// <summary>Forgets what was read, so the next call reads the file again (tests).</summary>
@@ -181,8 +160,8 @@ public static class PlayerPrefs {
 }
 
 public static class JsonUtility {
-	// Public fields of [Serializable] types (and Unity's structs), as Unity's serializer writes them.
-	static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new UnityFields<Vector3> (), new UnityFields<Vector2> (), new UnityFields<Color> (), new UnityFields<Quaternion> () } };
+	// Public fields of [Serializable] types (and Vector3), as Unity's serializer writes them.
+	static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new UnityFields<Vector3> () } };
 	static readonly JsonSerializerOptions pretty = new JsonSerializerOptions (options) { WriteIndented = true };
 	public static string ToJson (object o, bool prettyPrint = false) => o == null ? "" : JsonSerializer.Serialize (o, o.GetType (), prettyPrint ? pretty : options);
 	public static T FromJson<T> (string json) => (T)FromJson (json, typeof (T));
