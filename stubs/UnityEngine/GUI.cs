@@ -16,7 +16,6 @@ public class RectOffset {
 }
 public class GUIStyleState {
 	public Color textColor = Color.black;
-	public Texture2D background;
 }
 public class GUIStyle {
 	public Font font;
@@ -24,13 +23,13 @@ public class GUIStyle {
 	public bool wordWrap;
 	public TextAnchor alignment;
 	public RectOffset padding = new RectOffset ();
-	public GUIStyleState normal = new GUIStyleState (), hover = new GUIStyleState (), active = new GUIStyleState (), focused = new GUIStyleState ();
+	public GUIStyleState normal = new GUIStyleState (), hover = new GUIStyleState (), active = new GUIStyleState ();
 	public GUIStyle () { }
 	public GUIStyle (GUIStyle other) {
 		font = other.font; fontSize = other.fontSize; wordWrap = other.wordWrap; alignment = other.alignment;
 		padding = new RectOffset (other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-		normal = Copy (other.normal); hover = Copy (other.hover); active = Copy (other.active); focused = Copy (other.focused);
-		static GUIStyleState Copy (GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
+		normal = Copy (other.normal); hover = Copy (other.hover); active = Copy (other.active);
+		static GUIStyleState Copy (GUIStyleState s) => new GUIStyleState { textColor = s.textColor };
 	}
 }
 public class GUISkin {

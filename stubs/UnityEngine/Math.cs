@@ -84,7 +84,6 @@ public struct Quaternion {
 	}
 	// Unity applies Z, then X, then Y.
 	public static Quaternion Euler (float x, float y, float z) => AngleAxis (y, Vector3.up) * AngleAxis (x, Vector3.right) * AngleAxis (z, Vector3.forward);
-	public static Quaternion Euler (Vector3 e) => Euler (e.x, e.y, e.z);
 	public Quaternion normalized { get { float m = MathF.Sqrt (x * x + y * y + z * z + w * w); return m < 1e-9f ? identity : new Quaternion (x / m, y / m, z / m, w / m); } }
 	public static Quaternion Inverse (Quaternion q) => new Quaternion (-q.x, -q.y, -q.z, q.w);
 	public static float Dot (Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;

@@ -31,14 +31,11 @@ public struct RaycastHit {
 
 public class Collision {
 	public Vector3 relativeVelocity;
-	public Collider collider;
 }
 
 public class ControllerColliderHit {
-	public CharacterController controller;
 	public Collider collider;
 	public Vector3 point, normal, moveDirection;
-	public float moveLength;
 	public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
 }
 
@@ -399,7 +396,7 @@ public static class Physics {
 			V n = best.n;
 			CollisionFlags side = n.y > .01 ? CollisionFlags.Below : n.y < -.01 ? CollisionFlags.Above : CollisionFlags.Sides;
 			if (side != CollisionFlags.Above || above) flags |= side;
-			hits.Add (new ControllerColliderHit { controller = k, collider = best.s.c, point = (Vector3)best.p, normal = (Vector3)n, moveDirection = (Vector3)dir, moveLength = (float)go });
+			hits.Add (new ControllerColliderHit { collider = best.s.c, point = (Vector3)best.p, normal = (Vector3)n, moveDirection = (Vector3)dir });
 			if (pass == 0 || pass == 2 && n.y >= limit) return;
 			if (pass == 1 && n.y < limit) { V h = new V (n.x, 0, n.z); if (h.Length > 1e-6) n = h.Unit; }
 			move -= n * Dot (move, n);
@@ -485,14 +482,14 @@ public static class Physics {
 		var now = new HashSet<(Collider, Collider)> (); var enter = new List<Contact> ();
 		foreach (Contact k in contacts) if ((k.depth > -.01 || k.pn > 0) && now.Add ((k.ca, k.cb)) && !touching.Contains ((k.ca, k.cb))) enter.Add (k);
 		touching = now;
-		foreach (Contact k in enter) { Enter (k.ca, k.cb, k.rel); Enter (k.cb, k.ca, -k.rel); }
+		foreach (Contact k in enter) { Enter (k.ca, k.rel); Enter (k.cb, -k.rel); }
 	}
 	static V Relative (V[] vel, Contact k) => vel[k.a] - (k.b >= 0 ? vel[k.b] : new V ());
 	static void Apply (V[] vel, Contact k, V impulse) { vel[k.a] += impulse * k.ia; if (k.ib > 0) vel[k.b] -= impulse * k.ib; }
-	static void Enter (Collider self, Collider other, V rel) {
+	static void Enter (Collider self, V rel) {
 		if (!self) return;
 		Rigidbody body = self.shape?.body;
-		Engine.SendToObject (body ? body.gameObject : self.gameObject, "OnCollisionEnter", new Collision { collider = other, relativeVelocity = (Vector3)rel });
+		Engine.SendToObject (body ? body.gameObject : self.gameObject, "OnCollisionEnter", new Collision { relativeVelocity = (Vector3)rel });
 	}
 	// Unity's combine priority: Average < Minimum < Multiply < Maximum; no material is .6 averaged.
 	static double Friction (Collider a, Collider b) {
