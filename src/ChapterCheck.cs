@@ -29,7 +29,8 @@ namespace Zhuangzi
             {
                 // -chapterStart selects a chapter by id. An unknown id fails at once, before any
                 // stage runs.
-                chapter = Array.FindIndex(c.All, d => d.id == args[start + 1]); Require(chapter >= 0, "Unknown targeted chapter");
+                chapter = Array.FindIndex(c.All, d => d.id == args[start + 1]);
+                try { Require(chapter >= 0, "Unknown targeted chapter"); } catch (Exception error) { Finish(false, error.ToString()); return; }
                 c.Select(c.All[chapter].id, false); Drain(); stage = 200;
             }
         }

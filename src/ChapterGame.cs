@@ -463,7 +463,6 @@ namespace Zhuangzi
                 float d = Vector2.Distance(p, TracePath[i]);
                 if (d < distance) { distance = d; best = i; }
             }
-            Knife = p;
             // A point farther than 0.048 from the window is rejected and the knife snaps back. It
             // counts as a mistake only if the knife had actually left the current point.
             if (distance > .048f)
@@ -472,6 +471,7 @@ namespace Zhuangzi
                 Knife = TracePath[TraceIndex];
                 return false;
             }
+            Knife = p;
             // Progress only moves forward; matching an earlier point keeps the index.
             if (best > TraceIndex) { TraceIndex = best; Store(); }
             if (TraceIndex >= 94) { Tracing = false; TraceIndex = 0; CompleteTarget(); }

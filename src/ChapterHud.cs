@@ -157,7 +157,7 @@ public sealed class ChapterHud : MonoBehaviour {
 		Matrix4x4 old = GUI.matrix;
 		Color oldColor = GUI.color;
 		GUI.color = color;
-		GUIUtility.RotateAroundPivot (Mathf.Atan2 (b.y - a.y, b.x - a.x) * Mathf.Rad2Deg, a);
+		GUIUtility.RotateAroundPivot (Mathf.Atan2 (b.y - a.y, b.x - a.x) * Mathf.Rad2Deg, GUI.matrix.MultiplyPoint3x4 (a));
 		GUI.DrawTexture (new Rect (a.x, a.y - width * .5f, Vector2.Distance (a, b), width), Texture2D.whiteTexture);
 		GUI.matrix = old;
 		GUI.color = oldColor;

@@ -184,6 +184,7 @@ namespace Zhuangzi
             var amount = Mathf.Clamp01(depth / 55f);
             backdrop.color = Color.Lerp(new Color(.7f, .91f, .98f), new Color(.16f, .43f, .58f), amount);
             RenderSettings.fogColor = Color.Lerp(DreamWorld.Hex("477C8C"), DreamWorld.Hex("16445B"), amount);
+            Shader.SetGlobalColor("_DreamFogColor", RenderSettings.fogColor);
             Camera.main.backgroundColor = RenderSettings.fogColor;
         }
         Transform MeshObject(string name, Vector3[] v, Vector2[] uv, int[] triangles, Material material)

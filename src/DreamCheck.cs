@@ -35,6 +35,7 @@ public sealed class DreamCheck : MonoBehaviour {
     private const int KeyUp = 126;
 
     private readonly List<string> checks = new List<string>();
+    private readonly HashSet<string> captures = new HashSet<string>();
     private DreamGame game;
     private int stage;
     private int firstFrame;
@@ -85,10 +86,12 @@ public sealed class DreamCheck : MonoBehaviour {
     }
 
     private void Capture(string name) {
-        // An existing file is never overwritten. Stale screenshots in the output folder from an
-        // earlier run count as captured, and they let stages that wait on Captured move on at
-        // once.
-        if (!Captured(name)) ScreenCapture.CaptureScreenshot(Path.Combine(output, name + ".png"));
+        // Each image is taken once a run. A file left in the output folder by an earlier run is
+        // deleted first, so stages that wait on Captured wait for this run's screenshot.
+        if (captures.Add(name)) {
+            File.Delete(Path.Combine(output, name + ".png"));
+            ScreenCapture.CaptureScreenshot(Path.Combine(output, name + ".png"));
+        }
     }
 
     private bool Captured(string name) {
@@ -207,7 +210,7 @@ public sealed class DreamCheck : MonoBehaviour {
                 if (Time.unscaledTime - since < 1f) return;
                 Capture("01-flower-and-butterfly");
                 // The screenshot is written asynchronously at the end of the frame, so the stage
-                // returns here until the file exists. Capture skips a file that already exists, so
+                // returns here until the file exists. Capture takes each image once a run, so
                 // repeated calls while waiting never queue a second capture.
                 if (!Captured("01-flower-and-butterfly")) return;
                 game.Follow.enabled = true;
@@ -602,8 +605,8 @@ public sealed class DreamCheck : MonoBehaviour {
                     Pass("Seven ascending wind gates lead to the human call and a meaningful route choice");
                     Next();
                 } else {
-                    // Capture skips an existing file, so calling it every frame at step 3 writes
-                    // only one image.
+                    // Capture takes each image once a run, so calling it every frame at step 3
+                    // writes only one image.
                     if (game.Story.Step == 3) Capture("10a-wind-flight");
                     Steer(game.Story.Objective);
                 }

@@ -5,7 +5,7 @@ namespace Zhuangzi{
 public sealed class DreamGame:MonoBehaviour{public static DreamGame Instance;public static readonly Vector3 Spawn=new Vector3(-6,.68f,-18),Rest=new Vector3(-6,.7f,6),DreamSpawn=new Vector3(-2,11.5f,-2);
 public static readonly string[]Quotes={"昔者庄周梦为胡蝶，栩栩然胡蝶也，自喻适志与，不知周也。","俄然觉，则蘧蘧然周也。","不知周之梦为胡蝶与，胡蝶之梦为周与？","周与胡蝶，则必有分矣。此之谓物化。"};
 public DreamPhase Phase;public DreamMover Player;public DreamCamera Follow;public Transform Butterfly;public GameObject Scholar;public DreamTransition Cinematic;public DreamSubtitles Subtitles;public DreamStory Story;public DreamStoryWorld StoryWorld;public ChapterGame Chapters;public LiteraryAudio Sound;public bool Paused,Muted;
-[Serializable]sealed class Save{public int stage,step,name,mirror,final,page,phase;public bool muted,longWay;public string node;public Vector3 position;public int version=2;}
+[Serializable]sealed class Save{public int stage,step,name,mirror,final,page,phase;public bool muted,longWay;public string node;public Vector3 position;public int version;}
 AudioSource voice,chime;readonly AudioSource[]music=new AudioSource[2];AudioClip musicClip;double nextMusic;int musicIndex;const string SaveKey="ZhuangziDream-v01";
 /// <summary>
 /// NarrationDuration reads voice directly, so it is only valid after Awake has created the source.
@@ -52,7 +52,7 @@ public void SetPaused(bool value){Paused=value;Time.timeScale=value?0:1;AudioLis
 /// saved, so a reload cannot land mid-cinematic.
 /// </summary>
 public void Store(){if(Chapters&&Chapters.Active){Chapters.Store();return;}if(IsCheck||IsTransition||Phase==DreamPhase.Title||Phase==DreamPhase.Ending)return;PlayerPrefs.SetString(SaveKey,ProgressJson());PlayerPrefs.Save();}
-public string ProgressJson() => JsonUtility.ToJson(new Save{stage=(int)Story.Stage,step=Story.Step,name=Story.NameChoice,mirror=Story.MirrorChoice,final=Story.FinalChoice,page=Story.PageIndex,node=Story.PendingNode,muted=Muted,longWay=Story.TookLongWay,phase=Story.InDream?1:0,position=Player.transform.position});
+public string ProgressJson() => JsonUtility.ToJson(new Save{version=2,stage=(int)Story.Stage,step=Story.Step,name=Story.NameChoice,mirror=Story.MirrorChoice,final=Story.FinalChoice,page=Story.PageIndex,node=Story.PendingNode,muted=Muted,longWay=Story.TookLongWay,phase=Story.InDream?1:0,position=Player.transform.position});
 public void ToggleMute(){Muted=!Muted;AudioListener.volume=Muted?0:1;Store();}
 public void PlayChime(){chime.PlayOneShot(Resources.Load<AudioClip>("Audio/chime"));}
 public void StopNarration(){voice.Stop();Subtitles.Clear();}

@@ -247,5 +247,10 @@ public class ChapterTests {
 		Game.Hold (KeyCode.E, 1);
 		Assert.True (c.TraceIndex > 30);
 		Assert.Equal (0, c.Step);
+		// Held in solid wood after leaving the seam, the knife counts one mistake, not one a frame.
+		int mistakes = c.TraceMistakes;
+		Assert.True (c.TraceTo (c.TracePath[c.TraceIndex] + new Vector2 (0, -.03f)));
+		for (int i = 0; i < 3; i++) Assert.False (c.TraceTo (Vector2.zero));
+		Assert.Equal (mistakes + 1, c.TraceMistakes);
 	}
 }

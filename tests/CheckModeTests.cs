@@ -10,18 +10,21 @@ using Xunit;
 
 public class CheckModeTests {
 	static (int code, bool success, string error, string[] checks) Check (string report, params string[] args) {
+		string output = Directory.CreateTempSubdirectory ("zhuangzi-check-").FullName;
+		try { return Run (output, report, args); } finally { Directory.Delete (output, true); }
+	}
+
+	static (int code, bool success, string error, string[] checks) Run (string output, string report, string[] args) {
 		var root = new DirectoryInfo (AppContext.BaseDirectory);
 		while (!File.Exists (Path.Combine (root.FullName, "Zhuangzi.csproj"))) root = root.Parent;
 		var bin = new DirectoryInfo (Path.TrimEndingDirectorySeparator (AppContext.BaseDirectory)); // tests/bin/<configuration>/<framework>
-		string output = Directory.CreateTempSubdirectory ("zhuangzi-check-").FullName;
 		var info = new ProcessStartInfo ("dotnet") { WorkingDirectory = root.FullName, RedirectStandardOutput = true, RedirectStandardError = true };
 		info.ArgumentList.Add (Path.Combine (root.FullName, "stubs/Player/bin", bin.Parent.Name, bin.Name, "Player.dll"));
 		foreach (string a in args.Concat (new[] { "-dreamOutput", output, "-chapterXKeyHelper", "tools/xkeys.py" })) info.ArgumentList.Add (a);
 		info.Environment["DISPLAY"] = ":99";
 		info.Environment["XDG_CONFIG_HOME"] = output;
 		using var display = Lock ();
-		try {
-			using var player = Process.Start (info);
+		using (var player = Process.Start (info)) {
 			player.OutputDataReceived += delegate { }; // the printed screens are drained, not kept
 			player.ErrorDataReceived += delegate { };
 			player.BeginOutputReadLine ();
@@ -32,7 +35,7 @@ public class CheckModeTests {
 			Assert.Equal ("LinuxPlayer", json.GetProperty ("platform").GetString ());
 			return (player.ExitCode, json.GetProperty ("success").GetBoolean (), json.GetProperty ("error").GetString (),
 				json.GetProperty ("checks").EnumerateArray ().Select (c => c.GetString ()).ToArray ());
-		} finally { Directory.Delete (output, true); }
+		}
 	}
 
 	/// <summary>Holds :99 against another test run on this machine (its keys would reach this player).</summary>
@@ -52,6 +55,10 @@ public class CheckModeTests {
 
 	[Fact]
 	public void ChapterCheckPlaysDingToBothEndingsAndReturnsToTheDream () {
+		var unknown = Check ("chapter-check.json", "-chapterCheck", "-chapterStart", "nosuch");
+		Assert.Equal ((1, false), (unknown.code, unknown.success));
+		Assert.Contains ("Unknown targeted chapter [test 0, chapter -1,", unknown.error);
+		Assert.Empty (unknown.checks);
 		var r = Check ("chapter-check.json", "-chapterCheck", "-chapterStart", "ding");
 		Assert.True (r.success, r.error);
 		Assert.Equal ((0, ""), (r.code, r.error));
@@ -67,5 +74,17 @@ public class CheckModeTests {
 		Assert.False (r.success);
 		Assert.StartsWith ("Detailed scholar missing [stage 0,", r.error);
 		Assert.Empty (r.checks);
+	}
+
+	[Fact]
+	public void DreamVisualCheckRetakesTheScreenshotsOfAnEarlierRun () {
+		string output = Directory.CreateTempSubdirectory ("zhuangzi-check-").FullName, image = Path.Combine (output, "01-flower-and-butterfly.png");
+		try {
+			File.WriteAllText (image, "an earlier run");
+			var r = Run (output, "dream-check.json", new[] { "-dreamCheck", "-dreamVisualCheck" });
+			Assert.True (r.success, r.error);
+			Assert.Equal (0, r.code);
+			Assert.Equal (new byte[] { 0x89, (byte) 'P', (byte) 'N', (byte) 'G' }, File.ReadAllBytes (image)[..4]); // a new PNG
+		} finally { Directory.Delete (output, true); }
 	}
 }

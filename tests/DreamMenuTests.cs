@@ -25,7 +25,7 @@ public class DreamMenuTests {
 		// Return (7): the first quote; after waking (8): three; farewell (9): all four.
 		foreach (var (stage, open) in new[] { (7, 1), (8, 3), (9, 4) }) {
 			var game = Game.Start ();
-			game.BeginProgress ("{\"stage\":" + stage + "}");
+			game.BeginProgress ("{\"version\":2,\"stage\":" + stage + "}");
 			Game.Press (KeyCode.J);
 			for (int i = 0; i < 4; i++) Assert.Equal (i < open, Game.Screen.Contains (DreamGame.Quotes[i]));
 		}
@@ -34,7 +34,7 @@ public class DreamMenuTests {
 	[Fact]
 	public void JournalWaitsOutTheDialogueAndEscapeClosesIt () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"node\":\"reeds\"}");
+		game.BeginProgress ("{\"version\":2,\"node\":\"reeds\"}");
 		Game.Press (KeyCode.J);
 		Assert.False (game.Story.JournalOpen || game.Paused);
 		game.BeginProgress ("{}");
@@ -68,7 +68,7 @@ public class DreamMenuTests {
 	[Fact]
 	public void PausedDialogueHoldsItsPageAndRStartsOver () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"stage\":1,\"node\":\"shore\"}");
+		game.BeginProgress ("{\"version\":2,\"stage\":1,\"node\":\"shore\"}");
 		Game.Press (KeyCode.Escape);
 		Game.Seconds (8); // unpaused, a page turns by itself after its narration and 1.1 s
 		Game.Press (KeyCode.Return);

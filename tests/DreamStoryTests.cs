@@ -101,7 +101,7 @@ public class DreamStoryTests {
 	[Fact]
 	public void TheFlightClimbsAndDivesWithTheViewCruisesAndPassesBlossomsMirrorsAndWindGates () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"stage\":3,\"position\":{\"x\":-2,\"y\":11.5,\"z\":-2}}"); // where the sleep cinematic leaves the butterfly
+		game.BeginProgress ("{\"version\":2,\"stage\":3,\"position\":{\"x\":-2,\"y\":11.5,\"z\":-2}}"); // where the sleep cinematic leaves the butterfly
 		var s = game.Story;
 		var p = game.Player.transform;
 		Vector3 before = p.position;
@@ -167,7 +167,7 @@ public class DreamStoryTests {
 	[Fact]
 	public void AGateCountsOnlyInItsTurn () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"stage\":5,\"position\":{\"x\":-14,\"y\":7,\"z\":18}}");
+		game.BeginProgress ("{\"version\":2,\"stage\":5,\"position\":{\"x\":-14,\"y\":7,\"z\":18}}");
 		var s = game.Story;
 		game.Player.Teleport (DreamStory.Winds[3]); // a later gate
 		Game.Seconds (.3f);
@@ -183,7 +183,7 @@ public class DreamStoryTests {
 
 	[Fact]
 	public void TheWindChoiceReturnsAtOnceOrAddsThreeGates () {
-		const string windChoice = "{\"stage\":5,\"step\":7,\"node\":\"wind\",\"page\":1,\"position\":{\"x\":-14,\"y\":26,\"z\":33}}";
+		const string windChoice = "{\"version\":2,\"stage\":5,\"step\":7,\"node\":\"wind\",\"page\":1,\"position\":{\"x\":-14,\"y\":26,\"z\":33}}";
 		var game = Game.Start ();
 		game.BeginProgress (windChoice);
 		Game.Press (KeyCode.Alpha1);
@@ -211,7 +211,7 @@ public class DreamStoryTests {
 	[Fact]
 	public void WakingReturnsToTheSleeperWalksToTheLastButterflyEndsAndRStartsClean () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"stage\":7,\"name\":1,\"position\":{\"x\":-2,\"y\":11.5,\"z\":-2}}"); // called back to the tree
+		game.BeginProgress ("{\"version\":2,\"stage\":7,\"name\":1,\"position\":{\"x\":-2,\"y\":11.5,\"z\":-2}}"); // called back to the tree
 		var s = game.Story;
 		FlyNear (game, DreamStory.DreamTree);
 		Assert.Contains ("E · 靠近树下的庄周，醒来", Game.Screen);
@@ -252,7 +252,7 @@ public class DreamStoryTests {
 			(0, 1, KeyCode.Alpha1, "曾经放下的名字"), (1, 0, KeyCode.Alpha1, "那缕人的记忆"),
 			(1, 0, KeyCode.Alpha2, "那个人的呼吸"), (0, 1, KeyCode.Alpha2, "此刻的感受") }) {
 			var game = Game.Start ();
-			game.BeginProgress ("{\"stage\":9,\"name\":" + name + ",\"mirror\":" + mirror + ",\"node\":\"lastbutterfly\",\"page\":1}");
+			game.BeginProgress ("{\"version\":2,\"stage\":9,\"name\":" + name + ",\"mirror\":" + mirror + ",\"node\":\"lastbutterfly\",\"page\":1}");
 			Game.Press (key);
 			Read (game);
 			Assert.Equal (DreamPhase.Ending, game.Phase);
@@ -265,7 +265,7 @@ public class DreamStoryTests {
 	public void PauseHoldsTheSleepCinematicAndRLeavesNoTraceOfIt () {
 		var game = Game.Start ();
 		var fullSize = game.Butterfly.localScale;
-		game.BeginProgress ("{\"stage\":2,\"node\":\"tree\",\"page\":1,\"position\":{\"x\":-6,\"y\":0.7,\"z\":5}}");
+		game.BeginProgress ("{\"version\":2,\"stage\":2,\"node\":\"tree\",\"page\":1,\"position\":{\"x\":-6,\"y\":0.7,\"z\":5}}");
 		Game.Press (KeyCode.Return);
 		Game.Seconds (4); // the butterfly has risen from the sleeper's side, still small
 		Assert.True (game.Butterfly.gameObject.activeSelf && game.Butterfly.localScale.x < fullSize.x);

@@ -8,7 +8,7 @@ public class SaveTests {
 	public void ContinueResumesStageStepChoicesPositionAndOpenPage () {
 		var game = Game.Start ();
 		var at = new Vector3 (-19, 4, 28); // in flight beside the third reflection
-		game.BeginProgress ("{\"stage\":4,\"step\":2,\"name\":1,\"position\":{\"x\":-19,\"y\":4,\"z\":28}}");
+		game.BeginProgress ("{\"version\":2,\"stage\":4,\"step\":2,\"name\":1,\"position\":{\"x\":-19,\"y\":4,\"z\":28}}");
 		Game.Press (KeyCode.E); // mirrorthird
 		Game.Press (KeyCode.Return); // its choice page
 		Game.Press (KeyCode.Alpha2); // questionmoment
@@ -25,7 +25,7 @@ public class SaveTests {
 	[Fact]
 	public void TheEndingDeletesTheSaveAndTheHubCallsTheDreamDone () {
 		var game = Game.Start ();
-		game.BeginProgress ("{\"stage\":9,\"node\":\"lastbutterfly\",\"page\":1}");
+		game.BeginProgress ("{\"version\":2,\"stage\":9,\"node\":\"lastbutterfly\",\"page\":1}");
 		Assert.True (game.HasSave);
 		Game.Press (KeyCode.Alpha1);
 		Game.Press (KeyCode.Return);
@@ -49,9 +49,11 @@ public class SaveTests {
 		game.BeginProgress ("{\"version\":1,\"phase\":1,\"stage\":6,\"step\":2,\"name\":1,\"node\":\"linger\",\"position\":{\"x\":1,\"y\":5,\"z\":1}}");
 		Assert.Equal ((StoryStage.Blossoms, 0, 0, "", DreamPhase.Dream), (s.Stage, s.Step, s.NameChoice, s.PendingNode, game.Phase));
 		Assert.Equal (DreamGame.DreamSpawn, game.Player.transform.position);
+		game.BeginProgress ("{\"phase\":1,\"stage\":6,\"step\":2}"); // from before the version field
+		Assert.Equal ((StoryStage.Blossoms, 0), (s.Stage, s.Step));
 		game.BeginProgress ("{\"version\":1,\"phase\":0,\"stage\":6}");
 		Assert.Equal (StoryStage.Reeds, s.Stage);
-		game.BeginProgress ("{\"stage\":1,\"position\":{\"x\":40,\"y\":1,\"z\":0}}"); // x beyond 35
+		game.BeginProgress ("{\"version\":2,\"stage\":1,\"position\":{\"x\":40,\"y\":1,\"z\":0}}"); // x beyond 35
 		Assert.Equal (DreamGame.Spawn, game.Player.transform.position);
 	}
 
@@ -59,9 +61,9 @@ public class SaveTests {
 	public void ResumeClampsWhatCouldIndexPastTheStory () {
 		var game = Game.Start ();
 		var s = game.Story;
-		game.BeginProgress ("{\"stage\":42,\"final\":7,\"node\":\"lastbutterfly\",\"page\":9}");
+		game.BeginProgress ("{\"version\":2,\"stage\":42,\"final\":7,\"node\":\"lastbutterfly\",\"page\":9}");
 		Assert.Equal ((StoryStage.Farewell, 0, "lastbutterfly", 1), (s.Stage, s.FinalChoice, s.PendingNode, s.PageIndex));
-		game.BeginProgress ("{\"stage\":5,\"step\":99,\"node\":\"nosuchnode\"}");
+		game.BeginProgress ("{\"version\":2,\"stage\":5,\"step\":99,\"node\":\"nosuchnode\"}");
 		Assert.Equal ((StoryStage.Wind, 7, "", DreamPhase.Dream), (s.Stage, s.Step, s.PendingNode, game.Phase));
 	}
 }

@@ -24,7 +24,7 @@ public class SoundTests {
 		Game.Seconds (Sources (game).First (s => s.clip?.name == "ding_a").clip.length + 4);
 		Assert.True (Playing (game, "ding_b"));
 		game = Game.Start ();
-		game.BeginProgress ("{\"stage\":8}"); // awake after the dream: the tree's theme
+		game.BeginProgress ("{\"version\":2,\"stage\":8}"); // awake after the dream: the tree's theme
 		Assert.Equal ("tree", game.Sound.Theme);
 	}
 

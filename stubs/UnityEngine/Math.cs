@@ -15,6 +15,8 @@ public struct Vector2 {
 	public float sqrMagnitude => x * x + y * y;
 	public static float Distance (Vector2 a, Vector2 b) => (a - b).magnitude;
 	public static Vector2 MoveTowards (Vector2 a, Vector2 b, float d) { Vector2 v = b - a; float m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
+	public static implicit operator Vector3 (Vector2 v) => new Vector3 (v.x, v.y, 0);
+	public static implicit operator Vector2 (Vector3 v) => new Vector2 (v.x, v.y);
 	public static Vector2 operator + (Vector2 a, Vector2 b) => new Vector2 (a.x + b.x, a.y + b.y);
 	public static Vector2 operator - (Vector2 a, Vector2 b) => new Vector2 (a.x - b.x, a.y - b.y);
 	public static Vector2 operator - (Vector2 a) => new Vector2 (-a.x, -a.y);
