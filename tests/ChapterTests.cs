@@ -112,6 +112,9 @@ public class ChapterTests {
 		Assert.InRange (frames * Game.Frame, 11.95f, 12.05f);
 		Assert.Equal (-12 + 28, c.PlayerPosition.y, 3);
 		Assert.Equal (3, c.Stage);
+		var sky = RenderSettings.fogColor;
+		c.Select ("transform", true); // continued after the change: still in the clouds
+		Assert.Equal (sky, RenderSettings.fogColor);
 	}
 
 	[Fact]
