@@ -88,10 +88,10 @@ public sealed class DreamCheck : MonoBehaviour {
     private void Capture(string name) {
         // Each image is taken once a run. A file left in the output folder by an earlier run is
         // deleted first, so stages that wait on Captured wait for this run's screenshot.
-        if (captures.Add(name)) {
-            File.Delete(Path.Combine(output, name + ".png"));
-            ScreenCapture.CaptureScreenshot(Path.Combine(output, name + ".png"));
-        }
+        if (!captures.Add(name)) return;
+        string path = Path.Combine(output, name + ".png");
+        File.Delete(path);
+        ScreenCapture.CaptureScreenshot(path);
     }
 
     private bool Captured(string name) {
