@@ -190,11 +190,11 @@ public sealed class DreamCheck : MonoBehaviour {
             // running stages 0 to 35.
             if (stage == 100) {
                 if (Time.unscaledTime - since < 2f) return;
-                Require((bool)Shader.Find("Dream/Petal") && Shader.Find("Dream/Petal").isSupported,
+                Require(Shader.Find("Dream/Petal") && Shader.Find("Dream/Petal").isSupported,
                     "Petal shading missing");
                 game.BeginProgress("{\"version\":2,\"stage\":3,\"step\":2,\"position\":" +
                     "{\"x\":6,\"y\":5.5,\"z\":8}}");
-                // BeginProgress appears to restore audio, so the volume is zeroed again after
+                // BeginProgress restores the listener volume, so the volume is zeroed again after
                 // every load.
                 AudioListener.volume = 0;
                 game.Player.Automate(Vector2.zero, false);
@@ -251,7 +251,7 @@ public sealed class DreamCheck : MonoBehaviour {
                 foreach (string material in new[] { "Dream/Ground", "Dream/Water",
                     "Dream/Panorama", "Dream/Glow", "Dream/Thread", "Dream/Reflection",
                     "Lanting/AICharacter", "Lanting/Canopy" }) {
-                    Require((bool)Shader.Find(material) && Shader.Find(material).isSupported,
+                    Require(Shader.Find(material) && Shader.Find(material).isSupported,
                         "Missing shader " + material);
                 }
                 // The story script is parsed with JsonUtility, so every page of every node, and
@@ -260,15 +260,15 @@ public sealed class DreamCheck : MonoBehaviour {
                 Script script = JsonUtility.FromJson<Script>(Resources.Load<TextAsset>("Text/Story").text);
                 int pages = 0;
                 foreach (DreamStory.Node node in script.nodes) foreach (DreamStory.Page page in node.pages) {
-                    Require((bool)Resources.Load<AudioClip>("Audio/" + page.voice),
+                    Require(Resources.Load<AudioClip>("Audio/" + page.voice),
                         "Missing story narration " + page.voice);
                     ++pages;
                 }
-                foreach (Cue cue in script.cues) Require((bool)Resources.Load<AudioClip>("Audio/" + cue.voice),
+                foreach (Cue cue in script.cues) Require(Resources.Load<AudioClip>("Audio/" + cue.voice),
                     "Missing story cue");
                 Require(pages >= 35, "Expanded story pages missing");
-                Require((bool)Resources.Load<Texture2D>("Art/NightLandscape") &&
-                        (bool)Resources.Load<Font>("Fonts/Interface"), "Art or Chinese font missing");
+                Require(Resources.Load<Texture2D>("Art/NightLandscape") &&
+                        Resources.Load<Font>("Fonts/Interface"), "Art or Chinese font missing");
                 SkinnedMeshRenderer body = game.Scholar.GetComponentInChildren<SkinnedMeshRenderer>();
                 // Requires a skinned mesh of more than 25000 vertices with exactly 7 bones, so a
                 // placeholder or reduced scholar model fails here.
@@ -293,8 +293,8 @@ public sealed class DreamCheck : MonoBehaviour {
                 Require(Vector3.Distance(before, game.Player.transform.position) > 2 &&
                     Vector3.Distance(cameraBefore, game.Follow.transform.position) > 1,
                     "Walking or camera follow failed: " + before + " -> " + game.Player.transform.position);
-                // Passing true appears to request a jump. The peak height is tracked every frame
-                // in stage 3, because only the landed position is left once the wait is over.
+                // Passing true requests a jump. The peak height is tracked every frame in stage 3,
+                // because only the landed position is left once the wait is over.
                 game.Player.Automate(Vector2.zero, true);
                 before = game.Player.transform.position; peak = before.y;
                 Next();

@@ -152,13 +152,13 @@ namespace Zhuangzi
                         foreach (float step in new[] { .02f, .05f })
                             for (int k = 0; k < 16; k++)
                             {
-                                p = ChapterPhysics.Fly(p, Quaternion.identity, Vector3.forward * 300f * step, true, g.Player.transform, out var _, false, 1f);
+                                p = ChapterPhysics.Fly(p, Quaternion.identity, Vector3.forward * 300f * step, true, g.Player.transform, out _, false, 1f);
                             }
                         Require(p.z < wall, "Fast swept movement tunnels through the wall");
                         // A diagonal push of 12 on x and 12 on z into the wall must still gain
                         // more than 8 on x, which shows the blocked component is dropped and the
                         // rest slides.
-                        Vector3 glide = ChapterPhysics.Fly(p, Quaternion.identity, new Vector3(12f, 0, 12f), true, g.Player.transform, out bool _, false, 1f);
+                        Vector3 glide = ChapterPhysics.Fly(p, Quaternion.identity, new Vector3(12f, 0, 12f), true, g.Player.transform, out _, false, 1f);
                         Require(glide.x - p.x > 8f && glide.z < wall, "Flight contact cannot slide along an obstacle");
                         UnityEngine.Object.Destroy(obstacle);
                         Pass("Anatomical swimming body, fins and tail stop at thin geometry, resist fast-step tunnelling and slide along contact");
