@@ -82,8 +82,8 @@ namespace Zhuangzi
         {
             game = owner;
             motor = game.Player.GetComponent<CharacterController>();
-            Zhuangzi.ChapterPhysics.Configure(motor);
-            game.Player.gameObject.AddComponent<Zhuangzi.ChapterPush>();
+            ChapterPhysics.Configure(motor);
+            game.Player.gameObject.AddComponent<ChapterPush>();
             scholarRest = game.Scholar.transform.localRotation;
             All = JsonUtility.FromJson<DataSet>(Resources.Load<TextAsset>("Text/Chapters").text).chapters;
             foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
@@ -268,10 +268,7 @@ namespace Zhuangzi
             }
             Data = null;
             foreach (GameObject root in dreamRoots) if (root) root.SetActive(true);
-            DreamStory story = game.Story;
-            DreamStoryWorld storyWorld = game.StoryWorld;
-            DreamTransition cinematic = game.Cinematic;
-            game.Player.enabled = game.Follow.enabled = cinematic.enabled = storyWorld.enabled = story.enabled = true;
+            game.Player.enabled = game.Follow.enabled = game.Cinematic.enabled = game.StoryWorld.enabled = game.Story.enabled = true;
             game.Scholar.SetActive(true);
             game.Follow.ClearFocus();
             RenderSettings.ambientLight = DreamWorld.Hex("82909F");
@@ -319,7 +316,7 @@ namespace Zhuangzi
             motor.enabled = false;
             // SafeSpawn only runs for walking chapters; flying chapters place the creature models
             // directly at the point instead.
-            if (Active && !Flying) point = Zhuangzi.ChapterPhysics.SafeSpawn(point, game.Player.transform, .1f);
+            if (Active && !Flying) point = ChapterPhysics.SafeSpawn(point, game.Player.transform, .1f);
             game.Player.transform.position = point;
             vertical = 0; Velocity = Vector3.zero;
             if (Active && Flying) { World.Kun.position = World.Peng.position = point; World.Kun.rotation = World.Peng.rotation = Quaternion.identity; }
@@ -353,8 +350,7 @@ namespace Zhuangzi
                 // Step advances before the visit node opens, so the save written inside Open
                 // already counts this visit. Example: at Step 2, node "visit2" opens and Step
                 // becomes 3, which Advance reads as all visits done.
-                int stop = Step++;
-                Open("visit" + stop);
+                Open("visit" + Step++);
                 World.RefreshTargets();
                 Store();
                 return true;
@@ -455,17 +451,17 @@ namespace Zhuangzi
         public bool TraceTo(Vector2 p)
         {
             if (!Tracing || game.Paused) return false;
-            int best = TraceIndex; float distance = 99;
+            int best = TraceIndex; float nearest = 99;
             // Only the window from three points back to four ahead is searched, so the knife
             // cannot skip far along the path in one move.
             for (int i = Mathf.Max(0, TraceIndex - 3); i < Mathf.Min(96, TraceIndex + 5); i++)
             {
                 float d = Vector2.Distance(p, TracePath[i]);
-                if (d < distance) { distance = d; best = i; }
+                if (d < nearest) { nearest = d; best = i; }
             }
             // A point farther than 0.048 from the window is rejected and the knife snaps back. It
             // counts as a mistake only if the knife had actually left the current point.
-            if (distance > .048f)
+            if (nearest > .048f)
             {
                 if (Vector2.Distance(Knife, TracePath[TraceIndex]) > .01f) { TraceMistakes++; game.Sound.Event("wood_resist", World.Ox.position, .3f); }
                 Knife = TracePath[TraceIndex];
@@ -568,7 +564,7 @@ namespace Zhuangzi
                 // With no input the velocity is braked at a rate of 65, so the creature settles
                 // quickly instead of drifting.
                 if (input.sqrMagnitude < .001f) Velocity = Vector3.MoveTowards(Velocity, Vector3.zero, dt * 65);
-                Vector3 move = Zhuangzi.ChapterPhysics.Fly(PlayerPosition, game.Player.transform.rotation, Velocity * dt, Swimming, game.Player.transform, out bool struck, false, Swimming ? World.Kun.GetComponent<ChapterCreatureMotion>().VisualSpan / 34 : 1);
+                Vector3 move = ChapterPhysics.Fly(PlayerPosition, game.Player.transform.rotation, Velocity * dt, Swimming, game.Player.transform, out bool struck, false, Swimming ? World.Kun.GetComponent<ChapterCreatureMotion>().VisualSpan / 34 : 1);
                 if (struck) { Velocity *= .25f; game.Sound.Contact(Swimming ? "water_turn" : "cloth", PlayerPosition); }
                 move.x = Mathf.Clamp(move.x, bounds[0].x, bounds[1].x);
                 move.z = Mathf.Clamp(move.z, bounds[0].z, bounds[1].z);
@@ -618,9 +614,9 @@ namespace Zhuangzi
             // Kun fades out and peng fades in over t 0.25..0.70 of the 12 s morph; peng's wings
             // unfold over 0.4..0.9.
             World.Kun.GetComponent<ChapterCreatureMotion>().Reveal = 1 - Mathf.SmoothStep(0, 1, (t - .25f) / .45f);
-            ChapterCreatureMotion p0 = World.Peng.GetComponent<ChapterCreatureMotion>();
-            p0.Reveal = Mathf.SmoothStep(0, 1, (t - .25f) / .45f);
-            p0.Fold = 1 - Mathf.SmoothStep(0, 1, (t - .4f) / .5f);
+            ChapterCreatureMotion peng = World.Peng.GetComponent<ChapterCreatureMotion>();
+            peng.Reveal = Mathf.SmoothStep(0, 1, (t - .25f) / .45f);
+            peng.Fold = 1 - Mathf.SmoothStep(0, 1, (t - .4f) / .5f);
             if (t >= 1)
             {
                 morphElapsed = -1;
@@ -682,9 +678,9 @@ namespace Zhuangzi
             if (Tracing || (Ended && Data.id == "ding")) { focus = World.Ox.position; target = focus + new Vector3(9, 3, -7); }
             // Collision correction is skipped for scripted framings, so those fixed shots are not
             // pulled in by geometry.
-            if (!Morphing && !(CurrentNode != null && Data.id == "tree" && (Stage == 0 || Stage == 2)) && !Tracing) target = Zhuangzi.ChapterPhysics.Camera(focus, target, game.Player.transform);
+            if (!Morphing && !(CurrentNode != null && Data.id == "tree" && (Stage == 0 || Stage == 2)) && !Tracing) target = ChapterPhysics.Camera(focus, target, game.Player.transform);
             Vector3 next = snap ? target : Vector3.SmoothDamp(game.Follow.transform.position, target, ref cameraVelocity, .16f);
-            game.Follow.transform.position = Morphing || Tracing || CurrentNode != null ? next : Zhuangzi.ChapterPhysics.Camera(focus, next, game.Player.transform);
+            game.Follow.transform.position = Morphing || Tracing || CurrentNode != null ? next : ChapterPhysics.Camera(focus, next, game.Player.transform);
             game.Follow.transform.LookAt(focus);
         }
 
