@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ParticleShape = UnityEngine.ParticleSystemShapeType;
 namespace Zhuangzi
 {
     /// <summary>
@@ -380,9 +379,9 @@ namespace Zhuangzi
                     var t = (float)random.NextDouble() * Mathf.PI * 2;
                     var c = end + new Vector3(((float)random.NextDouble() - .5f) * 7.5f, ((float)random.NextDouble() - .5f) * 5, ((float)random.NextDouble() - .5f) * 8);
                     var i0 = leaves.Count;
-                    var half = new Vector3(Mathf.Cos(t), (float)random.NextDouble() * .8f - .4f, Mathf.Sin(t)) * .47f;
-                    var half2 = new Vector3(-Mathf.Sin(t), (float)random.NextDouble() * .8f - .4f, Mathf.Cos(t)) * .6f;
-                    leaves.AddRange(new[] { c - half - half2, c - half + half2, c + half + half2, c + half - half2 });
+                    var along = new Vector3(Mathf.Cos(t), (float)random.NextDouble() * .8f - .4f, Mathf.Sin(t)) * .47f;
+                    var across = new Vector3(-Mathf.Sin(t), (float)random.NextDouble() * .8f - .4f, Mathf.Cos(t)) * .6f;
+                    leaves.AddRange(new[] { c - along - across, c - along + across, c + along + across, c + along - across });
                     // Each leaf uses one cell of a 4×3 texture atlas. For example, cell 5 gives u
                     // = .25 and v = 1/3.
                     var cell = j % 12; var ux = cell % 4 * .25f; var uy = cell / 4 / 3f;
@@ -391,7 +390,7 @@ namespace Zhuangzi
                 }
             }
             MeshObject("枝叶的阴凉", leaves.ToArray(), leafUv.ToArray(), leafTris.ToArray(), leaf).SetParent(Tree, false);
-            var grass = new List<Vector3>(); var gu = new List<Vector2>(); var gt = new List<int>();
+            var grass = new List<Vector3>(); var grassUv = new List<Vector2>(); var grassTris = new List<int>();
             for (var i = 0; i < 3800; i++)
             {
                 // Blades inside the narrow strip |x| < 2 with z < 30 are skipped, so fewer than
@@ -400,9 +399,9 @@ namespace Zhuangzi
                 var p = new Vector3(x, Ground(x, z), z);
                 var a = (float)random.NextDouble() * Mathf.PI * 2; var side = new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * .035f;
                 var i0 = grass.Count; grass.AddRange(new[] { p - side, p + side, p + Vector3.up * (.15f + (float)random.NextDouble() * .25f) + side * 2 });
-                gu.AddRange(new[] { Vector2.zero, Vector2.right, Vector2.up }); gt.AddRange(new[] { i0, i0 + 1, i0 + 2 });
+                grassUv.AddRange(new[] { Vector2.zero, Vector2.right, Vector2.up }); grassTris.AddRange(new[] { i0, i0 + 1, i0 + 2 });
             }
-            MeshObject("谷中的细草", grass.ToArray(), gu.ToArray(), gt.ToArray(), DreamWorld.Mat("Chapter/Organic", "61784D")).GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            MeshObject("谷中的细草", grass.ToArray(), grassUv.ToArray(), grassTris.ToArray(), DreamWorld.Mat("Chapter/Organic", "61784D")).GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             for (var i = 0; i < 9; i++)
             {
                 var a = i * 2.399f;
@@ -662,7 +661,7 @@ namespace Zhuangzi
             // With a 15-second lifetime, emitting count/15 per second keeps about `count`
             // particles alive once the system has filled.
             var emission = ps.emission; emission.rateOverTime = count / 15f;
-            var shape = ps.shape; shape.shapeType = ParticleShape.Box; shape.scale = size;
+            var shape = ps.shape; shape.shapeType = ParticleSystemShapeType.Box; shape.scale = size;
             var noise = ps.noise; noise.enabled = true; noise.strength = .4f;
             ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = DreamWorld.Mat("Dream/Glow", "E6E3C9");
         }

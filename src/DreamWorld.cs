@@ -115,7 +115,7 @@ public sealed class LiteraryAudio:MonoBehaviour{
         MusicGain=Mathf.MoveTowards(MusicGain,speaking?.055f:.2f,dt*.28f);
         AmbientGain=Mathf.MoveTowards(AmbientGain,speaking?.16f:.4f,dt*.4f);
         // Wind rises with flight speed, full at 26 units/s. It raises ambience by up to 40%.
-        float wind=game.Chapters.Active&&game.Chapters.Flying?Mathf.Clamp01(game.Chapters.Velocity.magnitude/26)*1:0;
+        float wind=game.Chapters.Active&&game.Chapters.Flying?Mathf.Clamp01(game.Chapters.Velocity.magnitude/26):0;
         ambience[0].volume=Mathf.MoveTowards(ambience[0].volume,AmbientGain*(.8f+wind*.4f),dt*.15f);
         ambience[1].volume=Mathf.MoveTowards(ambience[1].volume,0,dt*.15f);
         for(int i=0;i<2;i++){var source=score[i];if(fadeOut[i]>=0){fadeOut[i]-=dt;if(fadeOut[i]<=0){source.Stop();fadeOut[i]=-1;}}
