@@ -275,10 +275,10 @@ namespace Zhuangzi
                     Drain(); Require(c.Stage == 3 && c.Step == 0, "Turning point did not start practice at its first encounter");
                     if (c.Data.id == "peng")
                     {
-                        float high = c.Route[0].y; string save = checkpoint;
+                        float high = c.Route[0].y;
                         // Replaying the Peng checkpoint with option 1 must lower the first route
                         // point by more than 30 units.
-                        c.Select("peng", false, save); c.Choose(1); Drain(); Require(c.Route[0].y < high - 30, "Lower sightseeing route is identical to high route");
+                        c.Select("peng", false, checkpoint); c.Choose(1); Drain(); Require(c.Route[0].y < high - 30, "Lower sightseeing route is identical to high route");
                         Pass("Peng's chosen viewpoint changes the playable route altitude");
                     }
                     if (c.Data.id == "transform")

@@ -324,10 +324,10 @@ public static class ChapterPhysics {
 		return position;
 	}
 	public static Vector3 Camera (Vector3 pivot, Vector3 desired, Transform player) {
-		Vector3 offsetV = desired - pivot;
-		float distance = offsetV.magnitude;
+		Vector3 offset = desired - pivot;
+		float distance = offset.magnitude;
 		if (distance < .001f) return desired;
-		RaycastHit[] hits = Physics.SphereCastAll (pivot, .22f, offsetV / distance, distance, ~0, QueryTriggerInteraction.Ignore);
+		RaycastHit[] hits = Physics.SphereCastAll (pivot, .22f, offset / distance, distance, ~0, QueryTriggerInteraction.Ignore);
 		foreach (RaycastHit hit in hits) {
 			// Hits at almost zero distance are ignored; these are overlaps at the pivot itself,
 			// and counting them would pull the camera onto the pivot.
@@ -336,7 +336,7 @@ public static class ChapterPhysics {
 			// the pivot.
 			distance = Mathf.Min (distance, Mathf.Max (.05f, hit.distance - .045f));
 		}
-		return pivot + offsetV.normalized * distance;
+		return pivot + offset.normalized * distance;
 	}
 }
 public sealed class ChapterPush : MonoBehaviour {
@@ -385,9 +385,9 @@ public sealed class ChapterWalker : MonoBehaviour {
 		// than through it.
 		Vector3 tree = new Vector3 (0, 0, 28), start = transform.position - tree, target = seat - tree;
 		start.y = target.y = 0;
-		Vector3 air = (start.normalized + target.normalized).normalized * 15 + tree;
-		air.y = ChapterWorld.Ground (air.x, air.z) + .03f;
-		path = new [] { air, seat };
+		Vector3 detour = (start.normalized + target.normalized).normalized * 15 + tree;
+		detour.y = ChapterWorld.Ground (detour.x, detour.z) + .03f;
+		path = new [] { detour, seat };
 		step = 0;
 	}
 	public void RestAt (Vector3 seat) {

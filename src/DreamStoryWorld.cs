@@ -139,9 +139,9 @@ namespace Zhuangzi
             mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetColors(colors); mesh.SetTriangles(triangles, 0); mesh.RecalculateNormals();
             flower.AddComponent<MeshFilter>().sharedMesh = mesh;
             flower.AddComponent<MeshRenderer>().sharedMaterial = DreamWorld.Mat("Dream/Petal", palette == 1 ? "ADC7C8" : palette == 0 ? "DEC79A" : "C8AFBC");
-            var centre2 = GameObject.CreatePrimitive(PrimitiveType.Sphere); centre2.name = "花心";
-            Destroy(centre2.GetComponent<Collider>()); centre2.transform.SetParent(flower.transform, false); centre2.transform.localPosition = Vector3.up * 0.12f; centre2.transform.localScale = new Vector3(0.32f, 0.2f, 0.32f);
-            centre2.GetComponent<Renderer>().sharedMaterial = DreamWorld.Mat("Dream/Petal", "AE8543");
+            var heart = GameObject.CreatePrimitive(PrimitiveType.Sphere); heart.name = "花心";
+            Destroy(heart.GetComponent<Collider>()); heart.transform.SetParent(flower.transform, false); heart.transform.localPosition = Vector3.up * 0.12f; heart.transform.localScale = new Vector3(0.32f, 0.2f, 0.32f);
+            heart.GetComponent<Renderer>().sharedMaterial = DreamWorld.Mat("Dream/Petal", "AE8543");
             Ring(flower.transform, 0.18f, Quaternion.Euler(90, 0, 0), 0.06f, new Color(1, 0.88f, 0.58f, 0.9f));
             var glow = new GameObject("花心的光"); glow.transform.SetParent(flower.transform, false); glow.transform.localPosition = Vector3.up * 0.16f;
             var particles = glow.AddComponent<ParticleSystem>();

@@ -167,8 +167,8 @@ namespace Zhuangzi
             }
             // The camera first eases over 1.8 seconds to the profile view; once the butterfly has
             // emerged, the flight blend takes over from there.
-            var browFrom = ProfilePosition(); var targetFrom = ProfileTarget();
-            ViewPosition = Vector3.Lerp(startCamera, browFrom, Ease(Elapsed / 1.8f));
+            var profileFrom = ProfilePosition(); var targetFrom = ProfileTarget();
+            ViewPosition = Vector3.Lerp(startCamera, profileFrom, Ease(Elapsed / 1.8f));
             ViewTarget = Vector3.Lerp(startTarget, targetFrom, Ease(Elapsed / 1.8f));
             if (emerged)
             {
@@ -182,7 +182,7 @@ namespace Zhuangzi
                     Quaternion.LookRotation(new Vector3(1, 0.5f, -0.3f)),
                     Quaternion.identity, flight);
                 // The view follows the butterfly along its flight.
-                ViewPosition = Vector3.Lerp(browFrom,
+                ViewPosition = Vector3.Lerp(profileFrom,
                     game.Butterfly.position + Vector3.up * 0.85f + Vector3.back * 4.2f, flight);
                 ViewTarget = Vector3.Lerp(targetFrom,
                     game.Butterfly.position + Vector3.up * 0.85f,
@@ -215,19 +215,19 @@ namespace Zhuangzi
             // WakeDuration.
             ApplyPose(1f - Ease((Elapsed - 1.6f) / 4.6f));
 
-            var brow = ProfilePosition(); var look = ProfileTarget();
+            var profile = ProfilePosition(); var look = ProfileTarget();
             float settle = Ease(Elapsed / 1.6f);
-            ViewPosition = Vector3.Lerp(startCamera, brow, settle);
+            ViewPosition = Vector3.Lerp(startCamera, profile, settle);
             ViewTarget = Vector3.Lerp(startTarget, look, settle);
 
             // Sit up and move back to the resting place.
             float stand = Ease((Elapsed - 5.2f) / 1f);
-            Vector3 spine = DreamGame.Rest + Vector3.up * 1.3f;
+            Vector3 pivot = DreamGame.Rest + Vector3.up * 1.3f;
             game.Player.transform.position = Vector3.Lerp(SleepSpot, DreamGame.Rest, stand);
             game.Player.transform.rotation = Quaternion.Slerp(Facing, Quaternion.identity, stand);
             ViewPosition = Vector3.Lerp(ViewPosition,
-                spine + Quaternion.Euler(18f, 0, 0) * Vector3.back * WakeDuration, stand);
-            ViewTarget = Vector3.Lerp(ViewTarget, spine, stand);
+                pivot + Quaternion.Euler(18f, 0, 0) * Vector3.back * WakeDuration, stand);
+            ViewTarget = Vector3.Lerp(ViewTarget, pivot, stand);
             if (Elapsed >= WakeDuration)
             {
                 Active = false; ApplyPose(0f);
