@@ -64,10 +64,10 @@ namespace Zhuangzi
             sun.intensity = .9f;
             sun.shadows = LightShadows.Soft;
             RenderSettings.sun = sun;
-            // Flying chapters get the cloud world for "peng" and for "transform" once the change
-            // is done (stage 3 on), and the sea for any other id. Ground chapters get the valley
-            // for "tree" and the workshop for everything else.
-            Configure(owner.Flying ? (owner.Data.id == "peng" || owner.Data.id == "transform" && owner.Stage >= 3 ? "cloud" : "sea") : (owner.Data.id == "tree" ? "valley" : "workshop"));
+            // Flying chapters get the sea while swimming and the cloud world otherwise ("peng", and
+            // "transform" once the change is done). Ground chapters get the valley for "tree" and
+            // the workshop for everything else.
+            Configure(owner.Flying ? (owner.Swimming ? "sea" : "cloud") : (owner.Data.id == "tree" ? "valley" : "workshop"));
             if (owner.Flying)
             {
                 // The kun is drawn larger (span 34) in its own chapter than when it shares a
